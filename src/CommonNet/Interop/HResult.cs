@@ -1,0 +1,34 @@
+namespace CommonNet.Interop
+{
+    /// <summary>
+    /// Values match the 32-bit HRESULT bit patterns. unchecked lets codes with the high bit set fit
+    /// into a signed int.
+    /// </summary>
+    internal enum HResult : int
+    {
+        S_OK = 0,
+        S_FALSE = 1,
+        E_NOTIMPL = unchecked((int)0x80004001),
+        E_NOINTERFACE = unchecked((int)0x80004002),
+        E_POINTER = unchecked((int)0x80004003),
+        E_ABORT = unchecked((int)0x80004004),
+        E_FAIL = unchecked((int)0x80004005),
+        E_UNEXPECTED = unchecked((int)0x8000FFFF),
+        E_ACCESSDENIED = unchecked((int)0x80070005),
+        E_HANDLE = unchecked((int)0x80070006),
+        E_OUTOFMEMORY = unchecked((int)0x8007000E),
+        E_INVALIDARG = unchecked((int)0x80070057),
+        ERROR_READ_FAULT = unchecked((int)0x8007001E),
+        /// <summary>
+        /// Plain Win32 code 30, not wrapped as an HRESULT. It coexists with ERROR_READ_FAULT.
+        /// </summary>
+        ERROR_READ_FAULT2 = 30,
+        ERROR_GEN_FAILURE = unchecked((int)0x8007001F),
+        ERROR_WRITE_FAULT = unchecked((int)0x8007001D),
+        ERROR_DEVICE_UNREACHABLE = unchecked((int)0x80070141),
+        E_WPD_DEVICE_ALREADY_OPENED = unchecked((int)0x802A0001),
+        E_WPD_DEVICE_NOT_OPEN = unchecked((int)0x802A0002),
+        E_WPD_DEVICE_IS_HUNG = unchecked((int)0x802A0006),
+        ERROR_OBJECT_NOT_FOUND = unchecked((int)0x800710D8),
+    }
+}

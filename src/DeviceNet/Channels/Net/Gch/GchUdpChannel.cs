@@ -1,0 +1,4 @@
+namespace DeviceNet.Channels.Net.Gch {
+    internal class GchUdpChannel : DeviceUdpChannel {
+    }
+}

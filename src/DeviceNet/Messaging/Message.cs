@@ -1,0 +1,39 @@
+using System;
+using static System.BitConverter;
+
+namespace DeviceNet.Messaging
+{
+    internal class Message
+    {
+        public Message(ushort id, byte[] payload)
+        {
+            ID = id;
+            Payload = payload;
+        }
+
+        public ushort ID { get; }
+
+        public int PayloadSize => Payload.Length;
+
+        public byte[] Payload { get; }
+
+        /// <summary>
+        /// Layout is a 2-byte ID, a 4-byte payload length, then the payload; e.g. a 10-byte payload
+        /// gives 16 bytes. BitConverter writes in machine byte order.
+        /// </summary>
+        public void Serialize(out byte[] data)
+        {
+            byte[] messageData = new byte[PayloadSize + 6];
+
+            ushort id = ID;
+            int payloadSize = PayloadSize;
+            byte[] payload = Payload;
+
+            Buffer.BlockCopy(GetBytes(id), 0, messageData, 0, 2);
+            Buffer.BlockCopy(GetBytes(payloadSize), 0, messageData, 2, 4);
+            Buffer.BlockCopy(payload, 0, messageData, 6, payloadSize);
+
+            data = messageData;
+        }
+    }
+}
