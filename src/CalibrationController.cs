@@ -3,12 +3,9 @@ using System.Collections;
 using System.Collections.Generic;
 using System.ComponentModel.Design;
 
-using ScreenAPIx64;
-
 using TMPro;
 
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.UI;
 
 public class CalibrationController : MonoBehaviour
@@ -247,7 +244,7 @@ public class CalibrationController : MonoBehaviour
 
     public void HandleReconnectToDevice(string deviceSerial)
     {
-        LogProcessor.Log(nameof(CalibrationController), $"Attempt Device Reconnect = {deviceSerial}");
+        UnityMainThreadDispatcher.Instance().Enqueue(() => StartCoroutine(AttemptDeviceReconnect(deviceSerial)));
     }
 
     /// <summary>

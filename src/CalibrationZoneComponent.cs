@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.Serialization;
 
 /// <summary>
 /// Base for zones that fill with wand samples, deepening their colour until a per-device sample

@@ -11,6 +11,12 @@ public static class LogProcessor
     /// </summary>
     private static bool debugging;
 
+    public enum Level
+    {
+        Debug,
+        Info
+    }
+
     /// <summary>
     /// Turns off stack traces on plain Log messages, since each line already includes the calling
     /// method.
@@ -34,6 +40,15 @@ public static class LogProcessor
         {
             var callingMethod = new System.Diagnostics.StackTrace(true).GetFrame(1).GetMethod().ToString();
             Debug.Log($"{DateTime.Now} :: {sender} => {callingMethod} : '{message}'");
+        }
+    }
+
+    public static void Log(Level level, string sender, string message, bool overrideDebug = false)
+    {
+        if (debugging || overrideDebug)
+        {
+            var callingMethod = new System.Diagnostics.StackTrace(true).GetFrame(1).GetMethod().ToString();
+            Debug.Log($"{DateTime.Now} :: {level} :: {sender} => {callingMethod} : '{message}'");
         }
     }
 

@@ -4,21 +4,14 @@ using System.Reactive.Disposables;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Collections.ObjectModel;
-using CommonNet.Data.Targets;
 using CommonNet.Math;
 using DeviceNet.Data.Gch;
-using DeviceNet.Reset;
-using PropertyChanged;
-using Ximea.AR;
 using UnityEngine;
 using Application = UnityEngine.Application;
 using System.Threading.Tasks;
 using DeviceNet.Devices;
 using CameraCalibrationNet.Calibration;
 using Debug = UnityEngine.Debug;
-using CommonNet.Device;
-using CameraCalibrationNet.Triangulation;
-using UnityEngine.SceneManagement;
 using CydeRel.Services;
 using System.Net.Http;
 using System.IO;
@@ -27,12 +20,8 @@ using System.Reactive.Concurrency;
 using DeviceNet.Messaging;
 using System.Collections.Generic;
 using System.Net.NetworkInformation;
-using Windows.Foundation.Collections;
 using System.Diagnostics;
-using Windows.Security.Authorization.AppCapabilityAccess;
-using Windows.Networking;
 using System.ComponentModel.Design;
-using UnityEngine.UIElements;
 using Newtonsoft.Json;
 using static CydeRel.CalibrationSystem;
 
@@ -297,7 +286,7 @@ namespace CydeRel
 				tcpSubscription = dev.Tcp.NetworkMessageObservable.SubscribeOn(NewThreadScheduler.Default).Subscribe(TcpReceiveHandler);
 
 				// start measurement, we don't care about the reply here
-				await dev.Tcp.SendAsync(new Message((ushort)MessageTypes.Tcp.StartCalibration));
+				await dev.Tcp.StartCalibration();
 
 				LogProcessor.Log("CalibrationSystem", "Start wand capture command sent to device!", true);
 			}
@@ -383,7 +372,7 @@ namespace CydeRel
 					locator.GetCalibrationController().HandleReconnectToDevice(CurrentDeviceSerial);
 					return;
 				}
-				await selectedDevice.Tcp.SendAsync(new Message((ushort)MessageTypes.Tcp.StopCalibration));
+				await selectedDevice.Tcp.StopCalibration();
 
 				LogProcessor.Log("Stop calibration command sent to device!");
 			}
@@ -412,8 +401,8 @@ namespace CydeRel
 				}
 
 				// get the samples
-				var messagePayloadResult = await selectedDevice.Tcp.SendReceiveAsync(new Message((ushort)MessageTypes.Tcp.ProcZeroAzi, BitConverter.GetBytes((uint)WandSampleSetType.ZeroAzimuth)), (ushort)MessageTypes.Tcp.WandSampleProcessComplete, timeout: 10000).ConfigureAwait(false);
-				var result = WandSampleProcessor.WandSampleResult.ERROR_NONE;
+				var messagePayloadResult = await selectedDevice.Tcp.SendReceiveAsync(new Message(GchMessageID.ProcessFloorWand, BitConverter.GetBytes((uint)WandSampleSetType.ZeroAzimuth)), GchMessageID.ProcessFloorWandResponse, timeout_ms: 10000).ConfigureAwait(false);
+				var result = WandSampleProcessor.WandSampleResult.Success;
 				using (var ms = new MemoryStream(messagePayloadResult.Message.Payload))
 				using (var br = new BinaryReader(ms))
 					wandSampleFile.ZeroAzimuthSampleSet = WandSampleProcessor.ProcessFloorWand(br, out result);
@@ -454,7 +443,7 @@ namespace CydeRel
 				if (!falconCorrectionOccurred)
 				{
 					// handle no error case
-					if (result == WandSampleProcessor.WandSampleResult.ERROR_NONE)
+					if (result == WandSampleProcessor.WandSampleResult.Success)
 					{
 						// log it
 						LogProcessor.Log("CalibrationSystem", "Capturing zero azimuth wand succeeded!", true);
@@ -524,8 +513,8 @@ namespace CydeRel
 				}
 
 				// get the samples
-				var messagePayloadResult = await selectedDevice.Tcp.SendReceiveAsync(new Message((ushort)MessageTypes.Tcp.ProcZeroAzi, BitConverter.GetBytes((uint)WandSampleSetType.Orthogonal)), (ushort)MessageTypes.Tcp.WandSampleProcessComplete, timeout: 10000).ConfigureAwait(false);
-				var result = WandSampleProcessor.WandSampleResult.ERROR_NONE;
+				var messagePayloadResult = await selectedDevice.Tcp.SendReceiveAsync(new Message(GchMessageID.ProcessFloorWand, BitConverter.GetBytes((uint)WandSampleSetType.Orthogonal)), GchMessageID.ProcessFloorWandResponse, timeout_ms: 10000).ConfigureAwait(false);
+				var result = WandSampleProcessor.WandSampleResult.Success;
 				using (var ms = new MemoryStream(messagePayloadResult.Message.Payload))
 				using (var br = new BinaryReader(ms))
 					wandSampleFile.OrthogonalSampleSet = WandSampleProcessor.ProcessFloorWand(br, out result);
@@ -563,7 +552,7 @@ namespace CydeRel
 
 				if (!falconCorrectionOccurred)
 				{
-					if (result == WandSampleProcessor.WandSampleResult.ERROR_NONE)
+					if (result == WandSampleProcessor.WandSampleResult.Success)
 					{
 						// log it
 						LogProcessor.Log("CalibrationSystem", "Capturing ortho plane wand succeeded!", true);
@@ -868,7 +857,7 @@ namespace CydeRel
 				if (deviceHeightMM < MinDeviceHeightMM || deviceHeightMM > MaxDeviceHeightMM)
 					UnityMainThreadDispatcher.Instance().Enqueue(() => locator.GetCalibrationController().DisplayHeightWarningPopup());
 				UnityMainThreadDispatcher.Instance().Enqueue(() => locator.GetCalibrationController().SetCalibrationHeightResult($"The device is installed at {heightResponse.HeightFriendly}."));
-				UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnCalibrationCompleted(true, calResult, deviceHeightMM, uploadServerSamplesFailureException));
+				UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnCalibrationCompleted(true, calResult, deviceHeightMM, uploadServerSamplesFailureException, null));
 			}
 			return deviceHeightMM;
 		}
@@ -944,7 +933,7 @@ namespace CydeRel
 
 					}
 				}
-				var jsonFilePath = $"{UniversalConstantMembers.WandFileName}{serialNum}_{greatestUnixTime}{UniversalConstantMembers.FileFormat}";
+				var jsonFilePath = $"{UniversalConstantMembers.WandFileName}{serialNum}{UniversalConstantMembers.FileFormat}";
 				var filePath = Path.Combine(GlobalVariablesManager.GetCalibrationFolderPath(), jsonFilePath);
 
 				//checking to see if the file exsits
@@ -969,6 +958,7 @@ namespace CydeRel
 		public void LoadCalibrationFile()
 		{
 			var serialNum = selectedDevice != null ? selectedDevice.DeviceInfo.SerialNumber : "";
+			CalibrationDataModel.SetWandSampleFile(LoadPreviousWandSampleFile(serialNum));
 			CalibrationMediator.TriggerOnLoadWandSampleFile();
 		}
 
@@ -1162,8 +1152,8 @@ namespace CydeRel
 			if (device.Tcp.IsConnected)
 				return true;
 			UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage(MessageType.FailedToConnectDevice));
-			// good measure, shake up the state
-			var resetted = device.Tcp.ResetDevice().Result;
+			// good measure, shake up the state; a reset that cannot reach the device fails quietly
+			try { var resetted = device.Tcp.ResetDevice().Result; } catch (AggregateException) { }
 			deviceManager.Refresh();
 			return false;
 		}

@@ -31,6 +31,9 @@ namespace DeviceNet.Data
 
         public const ushort GetDeviceInfo = 0x00000202;
         public const ushort GetDeviceInfoResp = 0x00001202;
+
+        public const ushort ResetAlarm = 0x00000204;
+        public const ushort ResetAlarmResponse = 0x00001204;
     }
 
     /// <summary>

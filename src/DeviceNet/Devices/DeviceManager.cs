@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using DeviceNet.Channels;
-using DeviceNet.Channels.Sockets;
 using DeviceNet.Channels.Net;
 using DeviceNet.Data;
-using DeviceNet.Utilities;
 
 namespace DeviceNet.Devices
 {

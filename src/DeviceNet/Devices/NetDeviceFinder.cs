@@ -24,7 +24,13 @@ namespace DeviceNet.Devices {
                 /// Initializes a new instance of the <see cref="NetDeviceFinder"/> class.
                 /// </summary>
                 /// <param name="endPoints">The end points to use for searching.</param>
-                public NetDeviceFinder(params IPEndPoint[] endPoints) {
+                public NetDeviceFinder(params IPEndPoint[] endPoints) : this(IPAddress.Broadcast, endPoints) {
+                }
+
+                /// <param name="findAddress">Where the find message goes: the broadcast address, or one host such as 127.0.0.1.</param>
+                /// <param name="endPoints">The end points to use for searching.</param>
+                public NetDeviceFinder(IPAddress findAddress, params IPEndPoint[] endPoints) {
+                        UdpBroadcastEndpoint = new IPEndPoint(findAddress, 9965);
                         deviceConnectionInfos = new List<DeviceConnectionInfo<NetworkConnectionInfo>>();
                         udpChannels = new Dictionary<IPEndPoint, DeviceUdpChannel>();
                         lastUpdateTimes = new List<DateTime>();
@@ -80,9 +86,9 @@ namespace DeviceNet.Devices {
                                         return;
 
                                 // We only need to worry about Device Alive messages.
-                                if (message.Message.ID == (uint)MessageId.DeviceAlive) {
+                                if (message.Message.ID == MessageID.DeviceAlive) {
                                         // Send an Ack back to the device
-                                        ch.Send(new Message((uint)MessageId.DeviceAliveAck, new byte[0]), message.RemoteEndPoint);
+                                        ch.Send(new Message(MessageID.DeviceAliveReceived, new byte[0]), message.RemoteEndPoint);
 
                                         // Unpack the alive message
                                         DeviceAliveMessageData aliveData = DeviceAliveMessageDataFormatter.DefaultMessageFormatter.Deserialize(message.Message);
@@ -157,7 +163,7 @@ namespace DeviceNet.Devices {
 
                 private readonly object devConInfosLock = new object();
 
-                private static readonly IPEndPoint UdpBroadcastEndpoint = new IPEndPoint(IPAddress.Broadcast, 9965);
+                private readonly IPEndPoint UdpBroadcastEndpoint;
 
                 private bool _disposed = false;
         }

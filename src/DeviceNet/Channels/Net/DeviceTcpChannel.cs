@@ -280,8 +280,8 @@ namespace DeviceNet.Channels.Net
         public async Task<DeviceInfo> GetDeviceInfo(double timeout_ms = 500)
         {
             NetworkMessage resultMessage = await SendReceiveAsync(
-                    new Message((ushort)MessageType.RequestInfo, Array.Empty<byte>()),
-                    (ushort)MessageType.ResponseInfo,
+                    new Message((ushort)MessageID.GetDeviceInfo, Array.Empty<byte>()),
+                    (ushort)MessageID.GetDeviceInfoResp,
                     timeout_ms
                 ).ConfigureAwait(false);
 
@@ -293,8 +293,8 @@ namespace DeviceNet.Channels.Net
 
             NetworkMessage resultMessage =
                 await SendReceiveAsync(
-                    new Message((ushort)MessageType.ResetAlarm, Array.Empty<byte>()),
-                    (ushort)MessageType.ResetAlarmResponse,
+                    new Message(MessageID.ResetAlarm, Array.Empty<byte>()),
+                    MessageID.ResetAlarmResponse,
                     timeout_ms
                 ).ConfigureAwait(false);
 
@@ -306,13 +306,13 @@ namespace DeviceNet.Channels.Net
         public async Task SetAutoShotSavingMode(bool enabled)
         {
             // No reply is awaited. The payload is a single byte, 1 or 0.
-            await SendAsync(new Message((ushort)MessageType.SetMode, new byte[] { Convert.ToByte(enabled) })).ConfigureAwait(false);
+            await SendAsync(new Message((ushort)MessageID.SetAutoShotSaveMode, new byte[] { Convert.ToByte(enabled) })).ConfigureAwait(false);
         }
 
         public async Task<PingResponseData> Ping(PingData pingData, double timeout_ms = 500)
         {
             Message message = messageSerializer.Serialize(pingData);
-            NetworkMessage resultMessage = await SendReceiveAsync(message, (ushort)MessageType.PingResponse, timeout_ms);
+            NetworkMessage resultMessage = await SendReceiveAsync(message, MessageID.PingResponse, timeout_ms);
             return messageSerializer.Deserialize<PingResponseData>(resultMessage.Message);
         }
 

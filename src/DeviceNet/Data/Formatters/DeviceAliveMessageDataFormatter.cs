@@ -56,7 +56,7 @@ namespace DeviceNet.Data.Formatters {
                                 Buffer.BlockCopy(BitConverter.GetBytes(data.PortsAvailable[i]), 0, buffer, 51 + (i * sizeof(ushort)), sizeof(ushort));
                         }
 
-                        return new DeviceNet.Messaging.Message((uint)MessageId.DeviceAlive, buffer);
+                        return new DeviceNet.Messaging.Message(MessageID.DeviceAlive, buffer);
                 }
 
                 DeviceAliveMessageData DeviceNet.Messaging.IMessageFormatter<DeviceAliveMessageData>.Deserialize(DeviceNet.Messaging.Message message) {

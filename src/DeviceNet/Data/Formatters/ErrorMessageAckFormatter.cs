@@ -22,7 +22,7 @@ namespace DeviceNet.Data.Formatters {
                         byte[] buffer = new byte[4];
                         // Serialize the message to the buffer array
                         Buffer.BlockCopy(BitConverter.GetBytes(data.TransactionID), 0, buffer, 0, 4);
-                        return new DeviceNet.Messaging.Message((uint)MessageId.ErrorAck, buffer);
+                        return new DeviceNet.Messaging.Message(MessageID.ErrorAck, buffer);
                 }
 
                 ErrorMessageAckData DeviceNet.Messaging.IMessageFormatter<ErrorMessageAckData>.Deserialize(DeviceNet.Messaging.Message message) {

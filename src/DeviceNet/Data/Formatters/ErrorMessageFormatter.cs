@@ -26,7 +26,7 @@ namespace DeviceNet.Data.Formatters {
                         // Only the low byte of Severity is kept, so enum values above 255 are
                         // truncated.
                         buffer[8] = (byte)data.Severity;
-                        return new DeviceNet.Messaging.Message((uint)MessageId.ErrorReport, buffer);
+                        return new DeviceNet.Messaging.Message(MessageID.Error, buffer);
                 }
 
                 ErrorMessageData DeviceNet.Messaging.IMessageFormatter<ErrorMessageData>.Deserialize(DeviceNet.Messaging.Message message) {

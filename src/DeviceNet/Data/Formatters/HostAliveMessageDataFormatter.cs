@@ -48,7 +48,7 @@ namespace DeviceNet.Data.Formatters
 
             payload[48] = data.GroupNumber;
 
-            return new Message((ushort)MessageType.HostAlive, payload);
+            return new Message(MessageID.HostAlive, payload);
         }
 
         HostAliveMessageData IMessageFormatter<HostAliveMessageData>.Deserialize(Message message)

@@ -23,7 +23,7 @@ namespace DeviceNet.Data.Formatters
             byte[] payload = new byte[DataLength];
             Buffer.BlockCopy(BitConverter.GetBytes(data.TestWord), 0, payload, 0, 4);
             // The direction is carried by the message ID, not by the payload.
-            return new Message(data.IsResponse ? (ushort)MessageType.PingHostResponse : (ushort)MessageType.PingHostRequest, payload);
+            return new Message(data.IsResponse ? MessageID.PingHostResponse : (ushort)MessageID.PingHost, payload);
         }
 
         PingHostData IMessageFormatter<PingHostData>.Deserialize(Message message)
@@ -35,7 +35,7 @@ namespace DeviceNet.Data.Formatters
                 throw new ArgumentException("The message payload is not long enough!", nameof(payload));
 
             // Any ID other than PingHostResponse reads back as a request.
-            retval.IsResponse = message.ID == (ushort)MessageType.PingHostResponse;
+            retval.IsResponse = message.ID == MessageID.PingHostResponse;
             retval.TestWord = BitConverter.ToUInt32(payload, 0);
 
             return retval;

@@ -3,7 +3,6 @@ using System.IO;
 using System.Text;
 using System.Threading.Tasks;
 using DeviceNet.Data.Gch;
-using DeviceNet.Diagnostics;
 using DeviceNet.Messaging;
 
 namespace DeviceNet.Channels.Net.Gch {
