@@ -35,6 +35,13 @@ namespace UnityEngine
 		public static bool QuitRequested { get; internal set; }
 
 		internal static void RegisterRoot(GameObject go) { if (!roots.Contains(go)) roots.Add(go); }
+
+		/// <summary>Takes an object out of the scene to serve as a prefab: it gets no messages and is found by nothing; Instantiate copies it.</summary>
+		public static T MakePrefab<T>(T original) where T : Component
+		{
+			roots.Remove(original.gameObject);
+			return original;
+		}
 		internal static void UnregisterRoot(GameObject go) => roots.Remove(go);
 
 		/// <summary>Builds a scene: nothing gets a message until the whole scene exists; then Awake for all, then OnEnable.</summary>
