@@ -71,8 +71,12 @@ public class CalibrationFacade : MonoBehaviour
         calibrationSystem = new CalibrationSystem(deviceManager, locator);
     }
 
+    /// <summary>
+    /// Drops the device connections with the scene, so no channel keeps reading from a device.
+    /// </summary>
     private void OnDestroy()
     {
+        calibrationSystem?.ResetDeviceManager();
         deviceManager?.Dispose();
     }
 
@@ -315,7 +319,8 @@ public class CalibrationFacade : MonoBehaviour
         SetHittingAreaZoneVisibilty(true);
         SetRoomZoneAreaVisibilty(true);
 
-        var sampleSets = calibrationSystem.CalibrationDataModel.GetWandSampleSets.ToList();
+        // A copy, not an enumeration: the device handler adds live sets to the same list meanwhile.
+        var sampleSets = calibrationSystem.CalibrationDataModel.GetWandSampleSets.ToArray();
         int replayed = 0;
         foreach (var sampleSet in sampleSets)
         {

@@ -258,7 +258,7 @@ namespace UnityEngine
 	{
 		public static T Load<T>(string path) where T : Object
 		{
-			var dir = System.IO.Path.GetDirectoryName(typeof(T).Assembly.Location);
+			var dir = System.IO.Path.GetDirectoryName(new Uri(typeof(T).Assembly.CodeBase).LocalPath);
 			var file = System.IO.Path.Combine(dir, "Resources", path + ".json");
 			if (!typeof(ScriptableObject).IsAssignableFrom(typeof(T)) || !System.IO.File.Exists(file))
 				return null;
