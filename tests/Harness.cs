@@ -118,6 +118,9 @@ sealed class App : IDisposable
 	{
 		Frames(2);
 		Click("StartButton");
+		Until(() => Visible("DeviceConnection") || Visible("InitialInternetCheck"), 5);
+		if (Visible("InitialInternetCheck"))
+			Click("ContinueOfflineButton");
 		WaitFor("DeviceConnection");
 		Assert.True(Until(() => Player.Find("Device" + serial) != null, 10), Player.Show());
 		Click("Device" + serial);

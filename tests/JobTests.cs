@@ -29,7 +29,7 @@ public class JobTests
 		using (new App())
 		using (StandIn.Server())
 		{
-			App.Frames(2);
+			App.Frames(5);
 			App.Click("StartButton");
 			App.WaitFor("DeviceConnection");
 		}
@@ -151,6 +151,8 @@ public class WizardJobTests
 			App.Click("ImpactScreenNoButton");
 			App.WaitFor("SetCenterLine");
 			Assert.True(App.Find("SetCenterLineBCanvas").activeSelf && !App.Find("SetCenterLineACanvas").activeSelf);
+			App.Click("BackButton");
+			App.WaitFor("EnterRoomMeasurements");
 			App.Click("BackButton");
 			App.WaitFor("ImpactScreen");
 			App.Click("ImpactScreenYesButton");
@@ -308,7 +310,7 @@ public class WizardJobTests
 			App.WaitFor("UploadErrorPanel", 30);
 			Assert.Equal(App.Get<MessageComponent>("MessagePanel").GetMessageBody(18), App.Text("UploadErrorTitle"));
 			Assert.Equal("Delete", App.Find("UploadErrorContinueButton").GetComponentInChildren<TMPro.TMP_Text>().text);
-			Assert.True(App.Visible("FinalizeCalibration"));
+			App.WaitFor("FinalizeCalibration", 2);
 			var saved = Directory.GetFiles(Application.persistentDataPath, "WandSamplesH1001.json", SearchOption.AllDirectories).Length;
 			App.Click("UploadErrorContinueButton");
 			App.WaitFor("MainMenu");
