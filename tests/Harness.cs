@@ -128,9 +128,11 @@ sealed class App : IDisposable
 		WaitFor("MapHittingArea");
 	}
 
-	/// <summary>Connects; the device's sweep, or the replay of a saved sample file, maps both areas up to the impact screen.</summary>
+	/// <summary>Connects with no saved sample file, so the device's sweep maps both areas, up to the impact screen.</summary>
 	public static void MapBothAreas(string serial)
 	{
+		foreach (var file in Directory.GetFiles(Application.persistentDataPath, "WandSamples*.json", SearchOption.AllDirectories))
+			File.Delete(file);
 		Connect(serial);
 		WaitFor("ImpactScreen", 90);
 	}
