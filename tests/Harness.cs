@@ -113,6 +113,16 @@ sealed class App : IDisposable
 		WaitFor("DeviceConnection");
 	}
 
+	/// <summary>Through the offline screen to the chosen device's hitting area.</summary>
+	public static void ConnectOffline(string serial)
+	{
+		GoOffline();
+		Assert.True(Until(() => Player.Find("Device" + serial) != null, 10), Player.Show());
+		Click("Device" + serial);
+		Click("ConnectButton");
+		WaitFor("MapHittingArea");
+	}
+
 	/// <summary>From the main menu to the device list, online, and on to the chosen device's hitting area.</summary>
 	public static void Connect(string serial)
 	{

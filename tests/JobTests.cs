@@ -110,10 +110,7 @@ public class WizardJobTests
 		using (var app = new App())
 		using (StandIn.Device())
 		{
-			App.GoOffline();
-			Assert.True(App.Until(() => Player.Find("DeviceF2001") != null, 10));
-			App.Click("DeviceF2001");
-			App.Click("ConnectButton");
+			App.ConnectOffline("F2001");
 			App.WaitFor("MapRoomArea", 90);
 			var zones = App.Find("Zones").GetComponentsInChildren<InboardCalibrationZoneComponent>(true);
 			Assert.Equal(30, zones.Length);
@@ -127,10 +124,7 @@ public class WizardJobTests
 		using (var app = new App())
 		using (StandIn.Device())
 		{
-			App.GoOffline();
-			Assert.True(App.Until(() => Player.Find("DeviceH1001") != null, 10));
-			App.Click("DeviceH1001");
-			App.Click("ConnectButton");
+			App.ConnectOffline("H1001");
 			App.WaitFor("ImpactScreen", 90);
 			var zones = App.Find("Zones").GetComponentsInChildren<OutboardCalibrationZoneComponent>(true);
 			Assert.Equal(56, zones.Length);
@@ -324,10 +318,7 @@ public class WizardJobTests
 		using (var app = new App())
 		using (var device = StandIn.Device())
 		{
-			App.GoOffline();
-			Assert.True(App.Until(() => Player.Find("DeviceH1001") != null, 10));
-			App.Click("DeviceH1001");
-			App.Click("ConnectButton");
+			App.ConnectOffline("H1001");
 			App.WaitFor("ImpactScreen", 90);
 			App.SetLines();
 			App.Click("CalibrateButton");

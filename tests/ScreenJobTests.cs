@@ -14,10 +14,7 @@ public class ScreenJobTests
 		using (var app = new App())
 		using (StandIn.Device())
 		{
-			App.GoOffline();
-			Assert.True(App.Until(() => Player.Find("DeviceH1001") != null, 10));
-			App.Click("DeviceH1001");
-			App.Click("ConnectButton");
+			App.ConnectOffline("H1001");
 			App.WaitFor("ImpactScreen", 90);
 		}
 		var file = Directory.GetFiles(Application.persistentDataPath, "WandSamplesH1001.json", SearchOption.AllDirectories).Last();
@@ -25,10 +22,7 @@ public class ScreenJobTests
 		using (var app = new App())
 		using (StandIn.Device())
 		{
-			App.GoOffline();
-			Assert.True(App.Until(() => Player.Find("DeviceH1001") != null, 10));
-			App.Click("DeviceH1001");
-			App.Click("ConnectButton");
+			App.ConnectOffline("H1001");
 			App.WaitFor("ImpactScreen", 20);
 			Assert.Contains("hitting area mapped True, room mapped True", Env.Log.ToString());
 		}
@@ -40,11 +34,7 @@ public class ScreenJobTests
 		using (var app = new App())
 		using (StandIn.Device())
 		{
-			App.GoOffline();
-			Assert.True(App.Until(() => Player.Find("DeviceH1001") != null, 10));
-			App.Click("DeviceH1001");
-			App.Click("ConnectButton");
-			App.WaitFor("MapHittingArea");
+			App.ConnectOffline("H1001");
 			App.Click("BackButton");
 			App.WaitFor("DeviceConnection");
 			App.Get<CalibrationController>("CalibrationController").HandleSetupNextDevice();
