@@ -72,12 +72,16 @@ public class CalibrationFacade : MonoBehaviour
     }
 
     /// <summary>
-    /// Drops the device connections with the scene, so no channel keeps reading from a device.
+    /// Drops the device connections with the scene, so no channel keeps reading from a device,
+    /// including devices that a later refresh no longer lists.
     /// </summary>
     private void OnDestroy()
     {
         calibrationSystem?.ResetDeviceManager();
-        deviceManager?.Dispose();
+        if (deviceManager == null) return;
+        foreach (var device in deviceManager.Devices)
+            device.Dispose();
+        deviceManager.Dispose();
     }
 
     public Task<bool> PerformInitialInternetCheck() => calibrationSystem.PerformInitialInternetCheck();

@@ -141,10 +141,16 @@ sealed class App : IDisposable
 	/// <summary>Connects with no saved sample file, so the device's sweep maps both areas, up to the impact screen.</summary>
 	public static void MapBothAreas(string serial)
 	{
-		foreach (var file in Directory.GetFiles(Application.persistentDataPath, "WandSamples*.json", SearchOption.AllDirectories))
-			File.Delete(file);
+		DeleteSavedSamples();
 		Connect(serial);
 		WaitFor("ImpactScreen", 90);
+	}
+
+	/// <summary>Earlier tests' sample files would be replayed, and each save adds to them.</summary>
+	public static void DeleteSavedSamples()
+	{
+		foreach (var file in Directory.GetFiles(Application.persistentDataPath, "WandSamples*.json", SearchOption.AllDirectories))
+			File.Delete(file);
 	}
 
 	/// <summary>From the impact screen (with one) through both floor wands to the finalize panel.</summary>

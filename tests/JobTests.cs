@@ -95,10 +95,14 @@ public class WizardJobTests
 				App.MapBothAreas("H1001");
 			App.Click("ImpactScreenYesButton");
 			App.WaitFor("SetCenterLine");
-			App.Click("SetCenterLineAButton");
-			App.Frames(11);
-			App.Click("SetCenterLineAButton");
-			Assert.True(App.Until(() => App.Visible("MessagePanel") && App.MessageTitle == "Failed To Connect", 5));
+			// A socket closed by the peer still reads as connected until a send to it fails.
+			bool failedToConnect() => App.Visible("MessagePanel") && App.MessageTitle == "Failed To Connect";
+			for (var tries = 0; tries < 3 && !failedToConnect(); tries++)
+			{
+				App.Click("SetCenterLineAButton");
+				App.Until(failedToConnect, 11);
+			}
+			Assert.True(failedToConnect());
 			Time.timeScale = 20f;
 			Assert.True(App.Until(() => App.MessageTitle == "No Devices Connected", 20), App.MessageTitle);
 		}

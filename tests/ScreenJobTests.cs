@@ -14,6 +14,7 @@ public class ScreenJobTests
 		using (var app = new App())
 		using (StandIn.Device())
 		{
+			App.DeleteSavedSamples();
 			App.ConnectOffline("H1001");
 			App.WaitFor("ImpactScreen", 90);
 		}

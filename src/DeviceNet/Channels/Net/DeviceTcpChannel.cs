@@ -245,7 +245,6 @@ namespace DeviceNet.Channels.Net
             // subscribes is not lost.
             var receiverObservable =
                 NetworkMessageObservable
-                .SubscribeOn(NewThreadScheduler.Default)
                 .Where(x => x.Message.ID == returnMessageId)
                 .Replay();
 
