@@ -157,6 +157,9 @@ namespace UnityEngine
 
 	public class Collider : Component
 	{
+		/// <summary>Every collider made, so a ray does not walk the whole scene; destroyed ones are dropped as rays run.</summary>
+		internal static readonly List<Collider> all = new List<Collider>();
+		public Collider() { lock (all) all.Add(this); }
 		public bool enabled { get; set; } = true;
 		internal virtual bool Raycast(Ray ray, float maxDistance, out float distance) { distance = 0; return false; }
 	}
@@ -216,8 +219,14 @@ namespace UnityEngine
 		public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity)
 		{
 			var hits = new List<RaycastHit>();
-			foreach (var collider in Player.AllActiveComponents().OfType<Collider>())
-				if (collider.enabled && collider.Raycast(ray, maxDistance, out var d))
+			List<Collider> colliders;
+			lock (Collider.all)
+			{
+				Collider.all.RemoveAll(c => c.destroyed);
+				colliders = Collider.all.ToList();
+			}
+			foreach (var collider in colliders)
+				if (collider.enabled && Player.InScene(collider.gameObject) && collider.Raycast(ray, maxDistance, out var d))
 					hits.Add(new RaycastHit { collider = collider, distance = d, point = ray.GetPoint(d) });
 			return hits.ToArray();
 		}

@@ -91,6 +91,15 @@ namespace UnityEngine
 							yield return c;
 		}
 
+		/// <summary>Whether the object is active under one of the scene's roots.</summary>
+		internal static bool InScene(GameObject go)
+		{
+			if (go == null || go.destroyed || !go.activeInHierarchy) return false;
+			var top = go.transform;
+			while (top.parent != null) top = top.parent;
+			return roots.Contains(top.gameObject);
+		}
+
 		public static GameObject Find(string name, bool includeInactive = false) =>
 			roots.ToList().SelectMany(r => Walk(r, includeInactive)).FirstOrDefault(g => g.name == name);
 
