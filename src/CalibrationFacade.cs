@@ -324,7 +324,9 @@ public class CalibrationFacade : MonoBehaviour
         SetRoomZoneAreaVisibilty(true);
 
         // A copy, not an enumeration: the device handler adds live sets to the same list meanwhile.
-        var sampleSets = calibrationSystem.CalibrationDataModel.GetWandSampleSets.ToArray();
+        WandSampleSet[] sampleSets;
+        lock (calibrationSystem.CalibrationDataModel.GetWandSampleSets)
+            sampleSets = calibrationSystem.CalibrationDataModel.GetWandSampleSets.ToArray();
         int replayed = 0;
         foreach (var sampleSet in sampleSets)
         {

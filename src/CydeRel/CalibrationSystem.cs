@@ -886,7 +886,9 @@ namespace CydeRel
 				else
 				{
 
-					jsonData = JsonConvert.SerializeObject(wandSampleFile);
+					// The device handler may still be adding live sets on its own thread.
+					lock (wandSampleFile.SampleSets)
+						jsonData = JsonConvert.SerializeObject(wandSampleFile);
 				}
 				// FileMode.Create truncates any existing file before writing.
 				using (var fs = new FileStream(filePath, FileMode.Create))
@@ -1191,7 +1193,8 @@ namespace CydeRel
 			// here.
 			if (currentSampleSet == null) return;
 			var sampleSetFile = CalibrationDataModel.GetWandSampleFile;
-			sampleSetFile.SampleSets.Add(currentSampleSet);
+			lock (sampleSetFile.SampleSets)
+				sampleSetFile.SampleSets.Add(currentSampleSet);
 		}
 
 		private bool IsSampleUsingOutboardCameras(WandSampleSet sampleSet)
