@@ -103,28 +103,8 @@ sealed class App : IDisposable
 	public static void WaitFor(string panel, double seconds = 20) =>
 		Assert.True(Until(() => Visible(panel), seconds), $"{panel} not shown:\n{Player.Show()}");
 
-	/// <summary>From the main menu through the offline screen to the device list.</summary>
-	public static void GoOffline()
-	{
-		Frames(1);
-		Click("StartButton");
-		WaitFor("InitialInternetCheck");
-		Click("ContinueOfflineButton");
-		WaitFor("DeviceConnection");
-	}
-
-	/// <summary>Through the offline screen to the chosen device's hitting area.</summary>
-	public static void ConnectOffline(string serial)
-	{
-		GoOffline();
-		Assert.True(Until(() => Player.Find("Device" + serial) != null, 10), Player.Show());
-		Click("Device" + serial);
-		Click("ConnectButton");
-		WaitFor("MapHittingArea");
-	}
-
-	/// <summary>From the main menu to the device list, online, and on to the chosen device's hitting area.</summary>
-	public static void Connect(string serial)
+	/// <summary>From the main menu to the device list, online or through the offline screen.</summary>
+	public static void OpenDeviceList()
 	{
 		Frames(2);
 		Click("StartButton");
@@ -132,6 +112,12 @@ sealed class App : IDisposable
 		if (Visible("InitialInternetCheck"))
 			Click("ContinueOfflineButton");
 		WaitFor("DeviceConnection");
+	}
+
+	/// <summary>From the main menu on to the chosen device's hitting area.</summary>
+	public static void Connect(string serial)
+	{
+		OpenDeviceList();
 		Assert.True(Until(() => Player.Find("Device" + serial) != null, 10), Player.Show());
 		Click("Device" + serial);
 		Click("ConnectButton");

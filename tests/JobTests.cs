@@ -49,14 +49,14 @@ public class JobTests
 		using (var app = new App())
 		using (StandIn.Device())
 		{
-			App.GoOffline();
+			App.OpenDeviceList();
 			Assert.True(App.Until(() => Player.Find("DeviceF2001") != null, 10));
 			Assert.Equal("GCHawk H1001", App.Find("DeviceH1001").GetComponentInChildren<UnityEngine.UI.Text>().text);
 			Assert.Equal("Falcon F2001", App.Find("DeviceF2001").GetComponentInChildren<UnityEngine.UI.Text>().text);
 		}
 		using (new App())
 		{
-			App.GoOffline();
+			App.OpenDeviceList();
 			App.Frames(3);
 			Assert.Empty(App.Find("DeviceList").transform.Cast<Transform>());
 		}
@@ -71,7 +71,7 @@ public class WizardJobTests
 		using (var app = new App())
 		using (StandIn.Device())
 		{
-			App.GoOffline();
+			App.OpenDeviceList();
 			App.Click("ConnectButton");
 			App.Frames(0.5);
 			Assert.True(App.Visible("DeviceConnection"));
@@ -89,7 +89,6 @@ public class WizardJobTests
 	public void LosingTheDeviceRunsFiveReconnectAttemptsThenSaysNoDevices()
 	{
 		using (var app = new App())
-		using (var server = StandIn.Server())
 		{
 			using (StandIn.Device())
 				App.MapBothAreas("H1001");
@@ -114,7 +113,8 @@ public class WizardJobTests
 		using (var app = new App())
 		using (StandIn.Device())
 		{
-			App.ConnectOffline("F2001");
+			App.DeleteSavedSamples();
+			App.Connect("F2001");
 			App.WaitFor("MapRoomArea", 90);
 			var zones = App.Find("Zones").GetComponentsInChildren<InboardCalibrationZoneComponent>(true);
 			Assert.Equal(30, zones.Length);
@@ -128,8 +128,7 @@ public class WizardJobTests
 		using (var app = new App())
 		using (StandIn.Device())
 		{
-			App.ConnectOffline("H1001");
-			App.WaitFor("ImpactScreen", 90);
+			App.MapBothAreas("H1001");
 			var zones = App.Find("Zones").GetComponentsInChildren<OutboardCalibrationZoneComponent>(true);
 			Assert.Equal(56, zones.Length);
 			Assert.All(zones, zone => Assert.True(zone.GetHasThresholdBeenReached));
@@ -142,7 +141,6 @@ public class WizardJobTests
 	public void ImpactScreenChoiceAndRoomMeasurements()
 	{
 		using (var app = new App())
-		using (StandIn.Server())
 		using (StandIn.Device())
 		{
 			App.MapBothAreas("H1001");
@@ -178,7 +176,6 @@ public class WizardJobTests
 	public void SetCenterLineVerifiesOrShowsTheErrorAndItsHint()
 	{
 		using (var app = new App())
-		using (StandIn.Server())
 		using (var device = StandIn.Device())
 		{
 			App.MapBothAreas("H1001");
@@ -204,7 +201,6 @@ public class WizardJobTests
 	public void SetGroundPlaneVerifiesOrShowsTheError()
 	{
 		using (var app = new App())
-		using (StandIn.Server())
 		using (var device = StandIn.Device())
 		{
 			App.MapBothAreas("H1001");
@@ -227,7 +223,6 @@ public class WizardJobTests
 	public void FalconWithNewFirmwareGetsMoveWandHints()
 	{
 		using (var app = new App())
-		using (StandIn.Server())
 		using (var device = StandIn.Device())
 		{
 			App.MapBothAreas("F2001");
@@ -295,10 +290,10 @@ public class WizardJobTests
 	}
 
 	[Fact]
-	public void RefusedCalibrationOffersDeleteAndUnreachableServiceSaysUploadFailed()
+	public void RefusedCalibrationOffersDeleteThatRemovesTheSavedFile()
 	{
 		using (var app = new App())
-		using (var server = StandIn.Server())
+		using (StandIn.Server())
 		using (var device = StandIn.Device())
 		{
 			App.MapBothAreas("H1001");
@@ -322,8 +317,7 @@ public class WizardJobTests
 		using (var app = new App())
 		using (var device = StandIn.Device())
 		{
-			App.ConnectOffline("H1001");
-			App.WaitFor("ImpactScreen", 90);
+			App.MapBothAreas("H1001");
 			App.SetLines();
 			App.Click("CalibrateButton");
 			App.WaitFor("UploadErrorPanel", 30);

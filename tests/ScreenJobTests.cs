@@ -14,16 +14,14 @@ public class ScreenJobTests
 		using (var app = new App())
 		using (StandIn.Device())
 		{
-			App.DeleteSavedSamples();
-			App.ConnectOffline("H1001");
-			App.WaitFor("ImpactScreen", 90);
+			App.MapBothAreas("H1001");
 		}
 		var file = Directory.GetFiles(Application.persistentDataPath, "WandSamplesH1001.json", SearchOption.AllDirectories).Last();
 		Assert.StartsWith("FilesCreatedOn" + System.DateTime.Now.ToString("ddMMMyy") + "_", Path.GetFileName(Path.GetDirectoryName(file)));
 		using (var app = new App())
 		using (StandIn.Device())
 		{
-			App.ConnectOffline("H1001");
+			App.Connect("H1001");
 			App.WaitFor("ImpactScreen", 20);
 			Assert.Contains("hitting area mapped True, room mapped True", Env.Log.ToString());
 		}
@@ -35,7 +33,7 @@ public class ScreenJobTests
 		using (var app = new App())
 		using (StandIn.Device())
 		{
-			App.ConnectOffline("H1001");
+			App.Connect("H1001");
 			App.Click("BackButton");
 			App.WaitFor("DeviceConnection");
 			App.Get<CalibrationController>("CalibrationController").HandleSetupNextDevice();

@@ -21,7 +21,6 @@ namespace UnityEngine
 		public static string productName { get; set; } = "Program";
 		public static string companyName { get; set; } = "DefaultCompany";
 		public static RuntimePlatform platform => RuntimePlatform.LinuxPlayer;
-		public static bool isPlaying => true;
 
 		public static string persistentDataPath
 		{
@@ -60,7 +59,6 @@ namespace UnityEngine
 			Console.Out.Flush();
 		}
 		public static void Log(object message) => Write("", message);
-		public static void LogWarning(object message) => Write("Warning: ", message);
 		public static void LogError(object message) => Write("Error: ", message);
 		public static void LogException(Exception exception) => Write("Exception: ", exception);
 		public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }

@@ -165,7 +165,6 @@ namespace UnityEngine
 					Player.Send(this, value ? "OnEnable" : "OnDisable");
 			}
 		}
-		public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy;
 	}
 
 	public class MonoBehaviour : Behaviour
@@ -182,8 +181,6 @@ namespace UnityEngine
 			return Player.StartCoroutine(this, routine);
 		}
 		public void StopAllCoroutines() => Player.StopCoroutines(this);
-
-		public static void print(object message) => Debug.Log(message);
 	}
 
 	public class Transform : Component, IEnumerable
@@ -193,12 +190,8 @@ namespace UnityEngine
 		public Vector3 localPosition { get; set; }
 		public Vector3 localScale { get; set; } = Vector3.one;
 		public Quaternion rotation { get; set; } = Quaternion.identity;
-		public Quaternion localRotation { get => rotation; set => rotation = value; }
 
 		public Transform parent { get => parentField; set => SetParent(value); }
-		public int childCount => children.Count;
-		public Transform GetChild(int index) => children[index];
-		public Transform root => parentField == null ? this : parentField.root;
 
 		public Vector3 lossyScale => parentField == null ? localScale : Vector3.Scale(parentField.lossyScale, localScale);
 		public Vector3 position
@@ -233,13 +226,6 @@ namespace UnityEngine
 			parentField.children.Remove(this);
 			parentField.children.Add(this);
 		}
-		public void SetAsFirstSibling()
-		{
-			if (parentField == null) return;
-			parentField.children.Remove(this);
-			parentField.children.Insert(0, this);
-		}
-		public int GetSiblingIndex() => parentField == null ? 0 : parentField.children.IndexOf(this);
 		public Transform Find(string childName) => children.FirstOrDefault(c => c.gameObject.name == childName);
 		public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
 	}
