@@ -490,12 +490,12 @@ public class CalibrationController : MonoBehaviour
             ShowHideDevices(false);
         }
 
-        // Show the new panel before hiding the old one. When both indexes are equal, the hide call
-        // runs last and leaves that panel hidden.
-        mainCalibrationAppScreens[(int)currentPanelIndex].SetVisibility(true, true, 1f);
+        // Hide the old panel before showing the new one. When both indexes are equal, the show call
+        // runs last and leaves that panel shown.
         // Hiding uses previousCurrentPanelIndex, so every caller must store the old index before
         // changing currentPanelIndex.
         mainCalibrationAppScreens[(int)previousCurrentPanelIndex].SetVisibility(false, false, 0f);
+        mainCalibrationAppScreens[(int)currentPanelIndex].SetVisibility(true, true, 1f);
 
         PreparePanel(currentPanelIndex);
     }
@@ -743,17 +743,18 @@ public class CalibrationController : MonoBehaviour
     }
 
     /// <summary>
-    /// Uses WaitForSecondsRealtime, so the delay still runs when Time.timeScale is 0. After the
-    /// wait the cancel flag is cleared and HandleNext runs whatever its value, so a panel change
-    /// during the wait still leads to one more advance.
+    /// Uses WaitForSecondsRealtime, so the delay still runs when Time.timeScale is 0. A panel
+    /// change during the wait sets the cancel flag; it is then cleared and there is no advance.
     /// </summary>
     private IEnumerator DelayedNextButton(float delay)
     {
+        shouldCancelAutoComplete = false;
         yield return new WaitForSecondsRealtime(delay);
 
         if (shouldCancelAutoComplete)
         {
             shouldCancelAutoComplete = false;
+            yield break;
         }
 
         HandleNext();
@@ -785,10 +786,10 @@ public class CalibrationController : MonoBehaviour
                 yield break;
             }
 
-            yield return new WaitForSeconds(AttemptDeviceReconnectDelaySec);
-            // The flag is cleared only after the delay, so a trigger that arrives during the delay
-            // is overwritten and the next attempt waits for a new one.
+            // The flag is cleared before the delay, so a trigger that arrives during the delay is
+            // kept for the next attempt.
             waitingForConnectionTrigger = false;
+            yield return new WaitForSeconds(AttemptDeviceReconnectDelaySec);
             attempts++;
         }
 

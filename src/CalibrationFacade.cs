@@ -78,10 +78,7 @@ public class CalibrationFacade : MonoBehaviour
     private void OnDestroy()
     {
         calibrationSystem?.ResetDeviceManager();
-        if (deviceManager == null) return;
-        foreach (var device in deviceManager.Devices)
-            device.Dispose();
-        deviceManager.Dispose();
+        deviceManager?.Dispose();
     }
 
     public Task<bool> PerformInitialInternetCheck() => calibrationSystem.PerformInitialInternetCheck();

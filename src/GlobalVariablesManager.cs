@@ -17,7 +17,7 @@ public static class GlobalVariablesManager
                 instance = Resources.Load<GlobalVariables>("GlobalVariables");
                 if (instance == null)
                 {
-                    LogProcessor.Log("GlobalVariables asset not found! Please create a GlobalVariables asset in a Resources folder.");
+                    LogProcessor.Log(nameof(GlobalVariablesManager), "GlobalVariables asset not found! Please create a GlobalVariables asset in a Resources folder.", true);
                 }
             }
             return instance;

@@ -86,6 +86,11 @@ public class UploadErrorComponent : MonoBehaviour
   public void DisplayCompleteCalibrationErrorMessage(CalibrationResult calibrationResult, 
     string uploadServerSamplesFailureException, string sendCalibrationFileToDeviceError)
   {
+    // A newer message cancels the timer of an earlier auto-hide message, and the buttons that an
+    // earlier message hid are shown again.
+    StopAllCoroutines();
+    buttonContinue.gameObject.SetActive(true);
+    buttonGuide.gameObject.SetActive(true);
     MessageComponent messageComponent = locator.GetMessageComponent();
 
     // The status comparison is case-sensitive; only the file name is lowered.
@@ -96,7 +101,8 @@ public class UploadErrorComponent : MonoBehaviour
       Debug.LogError("UploadErrorComponent error. device disconnected. MeanLabel: " +
         MeanLabel + ".  SkewLabel: " + SkewLabel);
 
-      messageTitleText.text = messageComponent.GetMessageBody(18);
+      messageTitleText.text = messageComponent.GetMessageTitle(18);
+      messageBodyText.text = messageComponent.GetMessageBody(18);
 
       // Only the continue button is rewired here; the guide button keeps its current listener.
       SetButtonToHandleBadCalibrationFile(buttonContinue, buttonContinueText);
@@ -120,7 +126,7 @@ public class UploadErrorComponent : MonoBehaviour
       messageTitleText.text = messageComponent.GetMessageTitle(messageCode);
       messageBodyText.text = messageComponent.GetMessageBody(messageCode);
 
-      // Hides the guide button. Only DisplayCustomError makes it visible again.
+      // Hides the guide button. DisplayCustomError or the next calibration error shows it again.
       SetNoInternetButtonActions();
     }
     else
@@ -139,6 +145,7 @@ public class UploadErrorComponent : MonoBehaviour
   public void DisplayCustomError(string title, string body, bool showButtons = true, 
     string continueText = ContinueTextLabel, string guideText = CheckGuideLabel)
   {
+    StopAllCoroutines();
     messageTitleText.text = title;
     messageBodyText.text = body;
 
@@ -154,6 +161,7 @@ public class UploadErrorComponent : MonoBehaviour
   public void DisplayCustomErrorWithContinue(string title, string body, 
     string continueText = ContinueTextLabel)
   {
+    StopAllCoroutines();
     messageTitleText.text = title;
     messageBodyText.text = body;
 
@@ -171,6 +179,7 @@ public class UploadErrorComponent : MonoBehaviour
   /// </summary>
   public void DisplayCustomErrorAutoHide(string title, string body, float delay = 2f)
   {
+    StopAllCoroutines();
     messageTitleText.text = title;
     messageBodyText.text = body;
 
@@ -179,7 +188,7 @@ public class UploadErrorComponent : MonoBehaviour
 
     fadePanelComponent.InstantShow();
 
-    // The coroutine runs on this component, and each call starts its own timer.
+    // The coroutine runs on this component; each message stops the timer of the one before.
     StartCoroutine(HideUploadErrorComponent(delay));
   }
 

@@ -71,6 +71,8 @@ public class VideoPlayerPanel : MonoBehaviour, IPointerClickHandler
 
   public void ExpandView()
   {
+    // A click during an animation stops it; the new one starts from where the view is.
+    StopAllCoroutines();
     if (_isExpanded)
     {
       _expandButton.image.sprite = _expandImage;

@@ -53,6 +53,13 @@ public class JobTests
 			Assert.True(App.Until(() => Player.Find("DeviceF2001") != null, 10));
 			Assert.Equal("GCHawk H1001", App.Find("DeviceH1001").GetComponentInChildren<UnityEngine.UI.Text>().text);
 			Assert.Equal("Falcon F2001", App.Find("DeviceF2001").GetComponentInChildren<UnityEngine.UI.Text>().text);
+			// Refresh asked for again while it runs: the later requests are dropped.
+			var facade = App.Get<CalibrationFacade>("CalibrationFacade");
+			facade.Refresh();
+			facade.Refresh();
+			facade.Refresh();
+			App.Frames(3.5);
+			Assert.Equal(2, App.Find("DeviceList").transform.Cast<Transform>().Count());
 		}
 		using (new App())
 		{
@@ -86,22 +93,28 @@ public class WizardJobTests
 	}
 
 	[Fact]
-	public void LosingTheDeviceRunsFiveReconnectAttemptsThenSaysNoDevices()
+	public void LosingTheDeviceReconnectsOrRunsFiveReconnectAttemptsThenSaysNoDevices()
 	{
 		using (var app = new App())
 		{
-			using (StandIn.Device())
+			const string hawkAtFixedPort = StandIn.Hawk + ":40231";
+			using (StandIn.Device(hawkAtFixedPort))
 				App.MapBothAreas("H1001");
 			App.Click("ImpactScreenYesButton");
 			App.WaitFor("SetCenterLine");
-			// A socket closed by the peer still reads as connected until a send to it fails.
 			bool failedToConnect() => App.Visible("MessagePanel") && App.MessageTitle == "Failed To Connect";
-			for (var tries = 0; tries < 3 && !failedToConnect(); tries++)
+			using (StandIn.Device(hawkAtFixedPort))
 			{
+				// The device closed the connection and is back: the first command reconnects, the next runs.
 				App.Click("SetCenterLineAButton");
-				App.Until(failedToConnect, 11);
+				Assert.True(App.Until(failedToConnect, 5));
+				App.Click("SetCenterLineAButton");
+				Assert.True(App.Until(() => App.MessageTitle == "Center Line Verified", 5), App.MessageTitle);
+				App.WaitFor("SetGroundPlane", 4);
 			}
-			Assert.True(failedToConnect());
+			App.Frames(0.5);
+			App.Click("SetGroundPlaneAButton");
+			Assert.True(App.Until(failedToConnect, 5));
 			Time.timeScale = 20f;
 			Assert.True(App.Until(() => App.MessageTitle == "No Devices Connected", 20), App.MessageTitle);
 		}
@@ -301,7 +314,8 @@ public class WizardJobTests
 			App.SetLines();
 			App.Click("CalibrateButton");
 			App.WaitFor("UploadErrorPanel", 30);
-			Assert.Equal(App.Get<MessageComponent>("MessagePanel").GetMessageBody(18), App.Text("UploadErrorTitle"));
+			Assert.Equal("Calibration Refused", App.Text("UploadErrorTitle"));
+			Assert.Equal(App.Get<MessageComponent>("MessagePanel").GetMessageBody(18), App.Text("UploadErrorBody"));
 			Assert.Equal("Delete", App.Find("UploadErrorContinueButton").GetComponentInChildren<TMPro.TMP_Text>().text);
 			App.WaitFor("FinalizeCalibration", 2);
 			var saved = Directory.GetFiles(Application.persistentDataPath, "WandSamplesH1001.json", SearchOption.AllDirectories).Length;

@@ -31,10 +31,62 @@ public class DeviceProtocolTests
 			var remote = new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 1);
 			processor.Post(null, remote, first.Take(4).ToArray(), false);
 			processor.Post(null, remote, first.Skip(4).Concat(second).ToArray(), false);
-			Assert.True(App.Until(() => { lock (received) return received.Count == 2; }, 2));
+			new Message(62, new byte[0]).Serialize(out var empty);
+			processor.Post(null, remote, empty, false);
+			Assert.True(App.Until(() => { lock (received) return received.Count == 3; }, 2));
 		}
-		Assert.Equal(new ushort[] { 60, 61 }, received.Select(m => m.ID));
+		Assert.Equal(new ushort[] { 60, 61, 62 }, received.Select(m => m.ID));
 		Assert.Equal(new byte[] { 9, 8, 7, 6 }, received[1].Payload);
+	}
+
+	[Fact]
+	public void UdpChannelStillReceivesAfterReconnectingWhileWaiting()
+	{
+		using (var channel = new DeviceUdpChannel())
+		{
+			var loopback = new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0);
+			channel.ConnectionInfo = new NetworkConnectionInfo(loopback, new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 9));
+			channel.Connect();
+			var received = new List<ushort>();
+			using (channel.NetworkMessageObservable.Subscribe(m => { lock (received) received.Add(m.Message.ID); }))
+			{
+				App.Frames(0.2);
+				channel.ConnectionInfo = new NetworkConnectionInfo(loopback, new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 10));
+				channel.Connect();
+				new Message(34, new byte[] { 1 }).Serialize(out var data);
+				using (var sender = new System.Net.Sockets.UdpClient())
+					sender.Send(data, data.Length, (System.Net.IPEndPoint)channel.Client.Client.LocalEndPoint);
+				Assert.True(App.Until(() => { lock (received) return received.Count == 1; }, 2));
+			}
+		}
+	}
+
+	[Fact]
+	public void DisposingTheDeviceManagerClosesItsDevices()
+	{
+		using (StandIn.Device(StandIn.Hawk))
+		{
+			var manager = new DeviceNet.Devices.DeviceManager(new DeviceNet.Devices.NetDeviceFinder(System.Net.IPAddress.Loopback, new System.Net.IPEndPoint(System.Net.IPAddress.Any, 0)));
+			Assert.True(App.Until(() => { manager.Refresh(); return manager.Devices.Any(d => d.Tcp.IsConnected); }, 5));
+			manager.Dispose();
+			Assert.All(manager.Devices, d => Assert.False(d.Tcp.IsConnected));
+		}
+	}
+
+	[Fact]
+	public void RoundTripStringsParseBackToTheSameValue()
+	{
+		var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+		System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+		try
+		{
+			var inv = System.Globalization.CultureInfo.InvariantCulture;
+			foreach (var d in new[] { 1e-20, 0.1, 2900.5 })
+				Assert.Equal(d, double.Parse(d.ToRoundTripString(), inv));
+			foreach (var f in new[] { 1e-12f, 0.1f })
+				Assert.Equal(f, float.Parse(f.ToRoundTripString(), inv));
+		}
+		finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
 	}
 
 	[Fact]
@@ -130,6 +182,8 @@ public class SampleAndZoneModelTests
 		var inboard = new CalibrationInboardDisplayViewModel(false).GetInboardWandCaptureZones();
 		Assert.Equal(20, inboard.left.CaptureZones.Count);
 		Assert.Equal(new ImagePoint(2591, 2047), inboard.right.BottomRight);
+		var offset = new CalibrationDisplayViewModelBase.WandCaptureZone(100, 50, 500, 400, true, CameraToWorldProcessor.Hawk.LeftInboard, 10);
+		Assert.Equal(new ImagePoint(500, 50), offset.CaptureZones[4].TopLeft);
 		var outboard = new CalibrationOutboardDisplayViewModel();
 		Assert.Equal(192, outboard.GetOutboardWandWorldCaptureZone().CaptureZones.Count);
 		Assert.Throws<NotSupportedException>(() => outboard.GetInboardWandCaptureZones());
@@ -176,8 +230,11 @@ public class SceneRuleTests
 			var controller = App.Get<CalibrationController>("CalibrationController");
 			controller.RequestUpdateToCurrentPlayerIndex(CalibrationController.CalibrationPanel.ChooseMeasurements);
 			App.WaitFor("SetCenterLine");
+			controller.InitiateNext(0.3f);
 			controller.HandlePrevious();
 			App.WaitFor("EnterRoomMeasurements");
+			App.Frames(0.6);
+			Assert.True(App.Visible("EnterRoomMeasurements"));
 			controller.HandlePrevious();
 			App.WaitFor("ImpactScreen");
 			controller.ForkOnImpactScreenSelection(false);
@@ -205,7 +262,7 @@ public class ServiceRuleTests
 			WriteConfig("other");
 			Assert.Equal("https://calibration-staging.example/", new HttpServiceConfiguration().ServiceBaseUrl);
 			File.Delete(Path.Combine(Application.persistentDataPath, "Config.json"));
-			Assert.Null(new HttpServiceConfiguration().ServiceBaseUrl);
+			Assert.Equal("https://calibration-staging.example/", new HttpServiceConfiguration().ServiceBaseUrl);
 		}
 		finally { WriteConfig("dev"); }
 	}
@@ -217,6 +274,7 @@ public class ServiceRuleTests
 		var service = new HawkService(new HttpServiceConfiguration());
 		var unreachable = Assert.ThrowsAsync<ApiException>(() => service.Ping()).Result;
 		Assert.Equal("An unexpected error occurred within the Data-Manager service.", unreachable.Message);
+		Assert.ThrowsAsync<ApiException>(() => service.StartCalibration(new CalibrationInfo())).Wait();
 		using (StandIn.Server())
 		{
 			Assert.True(service.Ping().Result > 0);

@@ -117,6 +117,8 @@ public class ScreenJobTests
 			upload.DisplayCustomErrorAutoHide("T", "B", 0.5f);
 			Assert.False(App.Find("UploadErrorContinueButton").activeSelf);
 			Assert.True(App.Until(() => !App.Visible("UploadErrorPanel"), 2));
+			upload.DisplayCompleteCalibrationErrorMessage(null, null, null);
+			Assert.True(App.Find("UploadErrorContinueButton").activeSelf && App.Find("UploadErrorGuideButton").activeSelf);
 		}
 	}
 

@@ -148,12 +148,12 @@ namespace CydeRel
 
 		public async void RefreshDevicesCommand()
 		{
+			// on first instance, will be set, subsequent clicks will NOT process while still processing
+			if (!refreshDevicesEvent.WaitOne(0)) return;
+
 			// catch all 
 			try
 			{
-				// on first instance, will be set, subsequent clicks will NOT process while still processing
-				if (!refreshDevicesEvent.WaitOne(0)) return;
-
 				// clear the list of devices
 				devices.Clear();
 
@@ -209,8 +209,8 @@ namespace CydeRel
 			}
 			finally
 			{
-				// This is always released, even on an early exception, so the refresh button can
-				// be used again. The device list is redrawn on the main thread.
+				// The refresh that took the event always releases it, even on an exception, so the
+				// refresh button can be used again. The device list is redrawn on the main thread.
 				refreshDevicesEvent.Set();
 				UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnDisplayDevices());
 			}
@@ -388,6 +388,12 @@ namespace CydeRel
 			var tookEvent = false;
 			try
 			{
+				// on first instance, will be set, subsequent clicks will NOT process while still processing
+				if (startCalEvent.WaitOne(0))
+					tookEvent = true;
+				else
+					return;
+
 				// Existing sample data to evaluate
 				var wandSampleFile = CalibrationDataModel.GetWandSampleFile;
 

@@ -323,7 +323,8 @@ static class DeviceStandIn
 
 	/// <summary>
 	/// A Hawk takes 0x07, a length and that many bytes; a Falcon a name length, the name and the
-	/// file. A whole file is stored and answered 0x01; a Falcon consumes its cal.bin.ef shortly after.
+	/// file. A whole file is stored and answered 0x00, anything else 0x01; a Falcon consumes its
+	/// cal.bin.ef shortly after.
 	/// </summary>
 	static byte StoreFile(Unit unit, byte[] payload)
 	{
@@ -331,13 +332,13 @@ static class DeviceStandIn
 		byte[] data;
 		if (unit.IsFalcon)
 		{
-			if (payload.Length < 2 || payload[0] == 0 || payload.Length <= 1 + payload[0]) return 0x02;
+			if (payload.Length < 2 || payload[0] == 0 || payload.Length <= 1 + payload[0]) return 0x01;
 			name = Encoding.UTF8.GetString(payload, 1, payload[0]);
 			data = payload.Skip(1 + payload[0]).ToArray();
 		}
 		else
 		{
-			if (payload.Length < 5 || payload[0] != 0x07 || BitConverter.ToUInt32(payload, 1) != payload.Length - 5) return 0x02;
+			if (payload.Length < 5 || payload[0] != 0x07 || BitConverter.ToUInt32(payload, 1) != payload.Length - 5) return 0x01;
 			name = "cal.bin";
 			data = payload.Skip(5).ToArray();
 		}
@@ -351,6 +352,6 @@ static class DeviceStandIn
 				File.Delete(path);
 				Log($"{unit}: consumed {name}");
 			}, null, 1500, Timeout.Infinite));
-		return 0x01;
+		return 0x00;
 	}
 }

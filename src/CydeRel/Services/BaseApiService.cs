@@ -69,7 +69,7 @@ namespace CydeRel.Services
         private async Task<T> CallApi<T>(string url, string method, object data) where T : new()
         {
             var httpWebRequest = (HttpWebRequest) WebRequest.Create(BaseUrl + "/" + url);
-            httpWebRequest.ContentType = httpWebRequest.Expect = "application/json";
+            httpWebRequest.ContentType = "application/json";
             httpWebRequest.Method = method.ToString();
             // Each call opens its own connection instead of reusing one.
             httpWebRequest.KeepAlive = false;
@@ -78,26 +78,26 @@ namespace CydeRel.Services
                 "BaseApiService",
                 "IP = " + GetLocalIPAddresses() + ";; URL = " + BaseUrl + "/" + url + ";; method = " + method + " ", false);
 
-            // The body must be written and its stream closed before GetResponseAsync is awaited.
-            if (data != null)
-            {
-                var json = JsonConvert.SerializeObject(data);
-
-                using (var streamReader = new StreamWriter(httpWebRequest.GetRequestStream()))
-                {
-                    streamReader.Write(json);
-                }
-            }
-            else
-            {
-                // Requests without a body send an explicit zero length.
-                httpWebRequest.ContentLength = 0;
-            }
-
             HttpWebResponse httpResponse;
 
             try
             {
+                // The body must be written and its stream closed before GetResponseAsync is awaited.
+                if (data != null)
+                {
+                    var json = JsonConvert.SerializeObject(data);
+
+                    using (var streamReader = new StreamWriter(httpWebRequest.GetRequestStream()))
+                    {
+                        streamReader.Write(json);
+                    }
+                }
+                else
+                {
+                    // Requests without a body send an explicit zero length.
+                    httpWebRequest.ContentLength = 0;
+                }
+
                 LogProcessor.Log(
                     LogProcessor.Level.Debug, "BaseApiService", "awaiting http response...", false);
                 httpResponse = (HttpWebResponse)await httpWebRequest.GetResponseAsync();
@@ -173,11 +173,11 @@ namespace CydeRel.Services
                     LogProcessor.Log(
                         LogProcessor.Level.Info, "BaseApiService", "Converting Repsonse to Json;; code = " +
                                                                    httpResponse.StatusCode, false);
-                    // A body that does not fit T's shape throws JsonSerializationException, which
+                    // A body that is not JSON or does not fit T's shape throws a JsonException, which
                     // is reported as an API version mismatch.
                     return (JsonConvert.DeserializeObject<T>(response, settings));
                 }
-                catch (JsonSerializationException ex)
+                catch (JsonException ex)
                 {
                     var systemException = new ApiException("Bay Manager is using an outdated version of the Data-Manager APIs", ex.Message, HttpStatusCode.InternalServerError);
                     LogProcessor.Log(

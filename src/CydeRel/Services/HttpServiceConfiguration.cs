@@ -47,7 +47,8 @@ namespace CydeRel.Services
         private void DetermineServerEndpointFromConfigurationFile()
         {
             // Every failure is logged and swallowed, so construction never throws. When the file
-            // is missing, unreadable or invalid, ServiceBaseUrl is never set and stays null.
+            // is missing, unreadable or invalid, ServiceBaseUrl keeps the default URL.
+            ServiceBaseUrl = defaultServiceUrl;
             try
             {
                 GlobalVariablesManager.EnsureCalibrationFolderExists();
@@ -58,8 +59,8 @@ namespace CydeRel.Services
                     var item = JsonConvert.DeserializeObject<ConfigurationDataModel>(File.ReadAllText(configFilePath));
                     
 
-                    // A file holding only "null" deserializes to null. In that case the URL is
-                    // left unset, not defaulted.
+                    // A file holding only "null" deserializes to null. In that case the URL keeps
+                    // the default.
                     if (item != null)
                     {
                         DetermineSeverEndpoint(item.ServerEndpoint);

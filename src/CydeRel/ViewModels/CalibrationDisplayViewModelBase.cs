@@ -136,7 +136,7 @@ namespace CydeRel.ViewModels
                         {
                             // Children pass createSubZones as false, so only one level of sub
                             // zones exists.
-                            var zone = new WandCaptureZone(width*singleSubZoneWidth, height*singleSubZoneHeight, singleSubZoneWidth, singleSubZoneHeight, false,cameraImageToWorldFunc,threshold);
+                            var zone = new WandCaptureZone(startXPixelPoint + width*singleSubZoneWidth, startYPixelPoint + height*singleSubZoneHeight, singleSubZoneWidth, singleSubZoneHeight, false,cameraImageToWorldFunc,threshold);
                             CaptureZones.Add(zone);
                         }
                     }

@@ -99,7 +99,8 @@ namespace DeviceNet.Devices
         private bool _disposed;
 
         /// <summary>
-        /// The finder is disposed only if it implements IDisposable.
+        /// Disposes every device and its channels. The finder is disposed only if it implements
+        /// IDisposable.
         /// </summary>
         protected virtual void Dispose(bool disposing)
         {
@@ -107,6 +108,8 @@ namespace DeviceNet.Devices
             {
                 if (disposing)
                 {
+                    foreach (var device in Devices)
+                        device.Dispose();
                     (this.netDeviceFinder as IDisposable)?.Dispose();
                 }
 

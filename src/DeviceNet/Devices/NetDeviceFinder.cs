@@ -41,13 +41,18 @@ namespace DeviceNet.Devices {
                         // Set up our listeners
                         for (int i = 0; i < endPoints.Length; i++) {
                                 var ch = new DeviceUdpChannel();
-                                ch.ConnectionInfo = new NetworkConnectionInfo(endPoints[i], UdpBroadcastEndpoint);
-                                ch.Connect();
-                                udpChannels.Add((IPEndPoint)ch.Client.Client.LocalEndPoint, ch);
-                                // Subscribed once connected: setting the connection info cancels the channel's
-                                // token, and a message wait linked to that token would end the stream.
                                 var subscription = ch.NetworkMessageObservable.SubscribeOn(NewThreadScheduler.Default).Subscribe(UDPReceiveHandler);
                                 udpObservableSubscriptions.Add(subscription);
+                                try {
+                                        ch.ConnectionInfo = new NetworkConnectionInfo(endPoints[i], UdpBroadcastEndpoint);
+                                        ch.Connect();
+                                } catch {
+                                        // Release this channel and those made before it, then fail as before.
+                                        ch.Dispose();
+                                        Dispose();
+                                        throw;
+                                }
+                                udpChannels.Add((IPEndPoint)ch.Client.Client.LocalEndPoint, ch);
                         }
                 }
 

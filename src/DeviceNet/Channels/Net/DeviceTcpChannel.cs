@@ -62,6 +62,10 @@ namespace DeviceNet.Channels.Net
                     // A zero-byte read yields an empty array rather than an exception.
                     var dataArray = new byte[await tcpClient.GetStream().ReadAsync(buffer, 0, buffer.Length, ct).ConfigureAwait(false)];
                     Buffer.BlockCopy(buffer, 0, dataArray, 0, dataArray.Length);
+                    // Zero bytes means the device closed the connection. Closing this end too makes
+                    // Connected false, so the loop waits for the next Connect instead of spinning.
+                    if (dataArray.Length == 0)
+                        tcpClient.Close();
                     o.OnNext(new NetworkReceiveResult(dataArray, localEndPoint, remoteEndPoint));
                     lastRemoteEndPoint = remoteEndPoint;
                 }
@@ -105,7 +109,7 @@ namespace DeviceNet.Channels.Net
                 lock (connectLock)
                 {
                     // Reassigning the same value keeps a live connection and only tears down a
-                    // client that has dropped.
+                    // client that has dropped, keeping the value for the next Connect.
                     if (connectionInfo == value)
                     {
                         if (Client == null)
@@ -115,6 +119,7 @@ namespace DeviceNet.Channels.Net
                             return;
 
                         Disconnect();
+                        connectionInfo = value;
                         return;
                     }
 

@@ -141,11 +141,11 @@ namespace DeviceNet.Channels.Net
 								{
 									cts.Token.ThrowIfCancellationRequested();
 
-									o.OnCompleted();
+									ob.OnCompleted();
 								}
 								catch (Exception e)
 								{
-									o.OnError(e);
+									ob.OnError(e);
 								}
 							});
 

@@ -69,7 +69,8 @@ namespace DeviceNet.Channels.Net {
 
             var processed = new List<NetworkMessage>();
 
-            while ((remainingBytes = arrayLength - offset) > 0)
+            // A header that announces an empty payload still needs one pass of the Payload state.
+            while ((remainingBytes = arrayLength - offset) > 0 || (frame.State == FrameMessageState.Payload && frame.PayloadFinished))
             {
                 switch (frame.State)
                 {

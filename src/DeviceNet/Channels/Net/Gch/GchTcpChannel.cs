@@ -83,7 +83,7 @@ namespace DeviceNet.Channels.Net.Gch {
                 return string.Format("Device response to SendFile has 0 length payload");
             }
 
-            if (response.Message.Payload[0] != responseError) {
+            if (response.Message.Payload[0] == responseError) {
                 return string.Format("Device responded to SendFile message with error code: {0}",
                     response.Message.Payload[0]);
             }
