@@ -53,12 +53,15 @@ public class JobTests
 			Assert.True(App.Until(() => Player.Find("DeviceF2001") != null, 10));
 			Assert.Equal("GCHawk H1001", App.Find("DeviceH1001").GetComponentInChildren<UnityEngine.UI.Text>().text);
 			Assert.Equal("Falcon F2001", App.Find("DeviceF2001").GetComponentInChildren<UnityEngine.UI.Text>().text);
-			// Refresh asked for again while it runs: the later requests are dropped.
+			// Refresh asked for again while it runs: the later requests are dropped and the list is
+			// redrawn once, when the refresh ends.
 			var facade = App.Get<CalibrationFacade>("CalibrationFacade");
 			facade.Refresh();
 			facade.Refresh();
 			facade.Refresh();
-			App.Frames(3.5);
+			App.Frames(0.5);
+			Assert.Equal(2, App.Find("DeviceList").transform.Cast<Transform>().Count());
+			App.Frames(3);
 			Assert.Equal(2, App.Find("DeviceList").transform.Cast<Transform>().Count());
 		}
 		using (new App())

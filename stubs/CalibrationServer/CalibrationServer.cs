@@ -52,17 +52,14 @@ static class CalibrationServerStandIn
 					var colon = line.IndexOf(':');
 					if (colon > 0) headers[line.Substring(0, colon).Trim()] = line.Substring(colon + 1).Trim();
 				}
-				// An expectation other than 100-continue is refused, as HTTP/1.1 servers may.
-				headers.TryGetValue("Expect", out var expect);
-				var unknownExpectation = expect != null && !expect.Equals("100-continue", StringComparison.OrdinalIgnoreCase);
-				if (expect != null && !unknownExpectation)
+				if (headers.TryGetValue("Expect", out var expect) && expect.Contains("100-continue"))
 					Write(stream, "HTTP/1.1 100 Continue\r\n\r\n");
 				var body = ReadBody(stream, headers);
 				var parts = requestLine.Split(' ');
-				var (status, answer) = unknownExpectation ? (417, $"\"unknown expectation {expect}\"") : Answer(parts[0], parts.Length > 1 ? parts[1] : "/", body);
+				var (status, answer) = Answer(parts[0], parts.Length > 1 ? parts[1] : "/", body);
 				Log($"{requestLine} ({body.Length} bytes) -> {status} {Shorten(answer)}");
 				var bytes = Encoding.UTF8.GetBytes(answer);
-				Write(stream, $"HTTP/1.1 {status} {(status == 200 ? "OK" : status == 417 ? "Expectation Failed" : "Not Found")}\r\nContent-Type: application/json\r\nContent-Length: {bytes.Length}\r\nConnection: close\r\n\r\n");
+				Write(stream, $"HTTP/1.1 {status} {(status == 200 ? "OK" : "Not Found")}\r\nContent-Type: application/json\r\nContent-Length: {bytes.Length}\r\nConnection: close\r\n\r\n");
 				stream.Write(bytes, 0, bytes.Length);
 			}
 			catch (Exception e) when (e is IOException || e is SocketException) { }
