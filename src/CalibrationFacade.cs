@@ -328,8 +328,9 @@ public class CalibrationFacade : MonoBehaviour
         foreach (var sampleSet in sampleSets)
         {
             var cameras = sampleSet.Samples.Select(sample => (int)sample.CameraID).ToList();
-            bool isOutbound = cameras.Contains(0) && cameras.Contains(3);
-            bool isInbound = (cameras.Contains(3) && cameras.Contains(1)) || (cameras.Contains(0) && cameras.Contains(2));
+            bool isOutbound = cameras.Contains((int)OutboardCameraID.LeftOutboardCameraID) && cameras.Contains((int)OutboardCameraID.RightOutboardCameraID);
+            bool isInbound = (cameras.Contains((int)OutboardCameraID.RightOutboardCameraID) && cameras.Contains((int)InboardCameraID.RightInboardCameraID))
+                || (cameras.Contains((int)OutboardCameraID.LeftOutboardCameraID) && cameras.Contains((int)InboardCameraID.LeftInboardCameraID));
             if (sampleSet.WorldPoints.Count == 0 || !(isInbound || isOutbound))
                 continue;
 

@@ -101,8 +101,8 @@ public class UploadErrorComponent : MonoBehaviour
       Debug.LogError("UploadErrorComponent error. device disconnected. MeanLabel: " +
         MeanLabel + ".  SkewLabel: " + SkewLabel);
 
-      messageTitleText.text = messageComponent.GetMessageTitle(18);
-      messageBodyText.text = messageComponent.GetMessageBody(18);
+      messageTitleText.text = messageComponent.GetMessageTitle((int)MessageComponent.MessageTypes.ErrorCalibrationRefused);
+      messageBodyText.text = messageComponent.GetMessageBody((int)MessageComponent.MessageTypes.ErrorCalibrationRefused);
 
       // Only the continue button is rewired here; the guide button keeps its current listener.
       SetButtonToHandleBadCalibrationFile(buttonContinue, buttonContinueText);
@@ -111,20 +111,16 @@ public class UploadErrorComponent : MonoBehaviour
     {
       Debug.LogError("UploadErrorComponent error. sendCalibrationFileToDeviceError: " + sendCalibrationFileToDeviceError);
 
-      int messageCode = 19;
-      
-      messageTitleText.text = messageComponent.GetMessageTitle(messageCode);
-      messageBodyText.text = messageComponent.GetMessageBody(messageCode);
+      messageTitleText.text = messageComponent.GetMessageTitle((int)MessageComponent.MessageTypes.ErrorDeviceRefusedFile);
+      messageBodyText.text = messageComponent.GetMessageBody((int)MessageComponent.MessageTypes.ErrorDeviceRefusedFile);
 
     }
     else if(!string.IsNullOrEmpty(uploadServerSamplesFailureException))
     {
       Debug.LogError("UploadErrorComponent error. uploadServerSamplesFailureException: " + uploadServerSamplesFailureException);
 
-      int messageCode = 20;
-      
-      messageTitleText.text = messageComponent.GetMessageTitle(messageCode);
-      messageBodyText.text = messageComponent.GetMessageBody(messageCode);
+      messageTitleText.text = messageComponent.GetMessageTitle((int)MessageComponent.MessageTypes.ErrorUploadFailed);
+      messageBodyText.text = messageComponent.GetMessageBody((int)MessageComponent.MessageTypes.ErrorUploadFailed);
 
       // Hides the guide button. DisplayCustomError or the next calibration error shows it again.
       SetNoInternetButtonActions();

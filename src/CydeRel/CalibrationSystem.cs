@@ -989,16 +989,16 @@ namespace CydeRel
 		{
 			try
 			{
-				// Only message IDs 60 and 61 are handled. Others are ignored, and handler
-				// exceptions are logged so the subscription stays alive.
+				// Only wand sample data and calibration finished are handled. Others are ignored,
+				// and handler exceptions are logged so the subscription stays alive.
 				switch (message.Message.ID)
 				{
-					case 60:
+					case GchMessageID.WandSampleData:
 						{
 							HandleWandSampleDataMessage(message.Message.Payload);
 							break;
 						}
-					case 61:
+					case GchMessageID.CalibrationFinished:
 						{
 							HandleCalibrationFinishedMessage(message.Message.Payload);
 							break;
@@ -1034,16 +1034,16 @@ namespace CydeRel
 			{
 				switch (sample.CameraID)
 				{
-					case 0:
+					case (int)OutboardCameraID.LeftOutboardCameraID:
 						outboundDetectedToLeft = true;
 						break;
-					case 1:
+					case (int)InboardCameraID.RightInboardCameraID:
 						rightInboundDetected = true;
 						break;
-					case 2:
+					case (int)InboardCameraID.LeftInboardCameraID:
 						leftInboundDetected = true;
 						break;
-					case 3:
+					case (int)OutboardCameraID.RightOutboardCameraID:
 						outboundDetectedToRight = true;
 						break;
 				}
@@ -1207,15 +1207,15 @@ namespace CydeRel
 		{
 			bool detectedToLeft = false;
 			bool detectedToRight = false;
-			// Only cameras 0 and 3 matter here. Samples from other cameras do not affect the
-			// result.
+			// Only the two outboard cameras matter here. Samples from other cameras do not affect
+			// the result.
 			foreach (var sample in sampleSet.Samples)
 			{
-				if (sample.CameraID == 0)
+				if (sample.CameraID == (int)OutboardCameraID.LeftOutboardCameraID)
 				{
 					detectedToLeft = true;
 				}
-				else if (sample.CameraID == 3)
+				else if (sample.CameraID == (int)OutboardCameraID.RightOutboardCameraID)
 				{
 					detectedToRight = true;
 				}

@@ -218,7 +218,7 @@ namespace DeviceNet.Channels.Net
         /// Only sees matching messages that arrive after subscription. Amb takes whichever source
         /// yields first, and the delayed null stands for the timeout.
         /// </summary>
-        public async Task<NetworkMessage> ReceiveAsync(ushort returnMessageId, double timeout_ms = 500)
+        public async Task<NetworkMessage> ReceiveAsync(ushort returnMessageId, double timeout_ms = DeviceNetConstants.DefaultTimeout)
         {
             NetworkMessage resultMessage =
                 await Observable
@@ -238,13 +238,13 @@ namespace DeviceNet.Channels.Net
             return resultMessage;
         }
 
-        public Task<NetworkMessage> SendReceiveAsync(Message message, ushort returnMessageId, double timeout_ms = 500)
+        public Task<NetworkMessage> SendReceiveAsync(Message message, ushort returnMessageId, double timeout_ms = DeviceNetConstants.DefaultTimeout)
         {
             message.Serialize(out byte[] data);
             return SendReceiveAsync(data, returnMessageId, timeout_ms);
         }
 
-        public async Task<NetworkMessage> SendReceiveAsync(byte[] data, ushort returnMessageId, double timeout_ms = 500)
+        public async Task<NetworkMessage> SendReceiveAsync(byte[] data, ushort returnMessageId, double timeout_ms = DeviceNetConstants.DefaultTimeout)
         {
             // Replay buffers matches from Connect onward, so a reply that arrives before Amb
             // subscribes is not lost.
@@ -281,7 +281,7 @@ namespace DeviceNet.Channels.Net
             }
         }
 
-        public async Task<DeviceInfo> GetDeviceInfo(double timeout_ms = 500)
+        public async Task<DeviceInfo> GetDeviceInfo(double timeout_ms = DeviceNetConstants.DefaultTimeout)
         {
             NetworkMessage resultMessage = await SendReceiveAsync(
                     new Message((ushort)MessageID.GetDeviceInfo, Array.Empty<byte>()),
@@ -292,7 +292,7 @@ namespace DeviceNet.Channels.Net
             return messageSerializer.Deserialize<DeviceInfo>(resultMessage.Message);
         }
 
-        public async Task<bool> ResetDevice(double timeout_ms = 500)
+        public async Task<bool> ResetDevice(double timeout_ms = DeviceNetConstants.DefaultTimeout)
         {
 
             NetworkMessage resultMessage =
@@ -313,14 +313,14 @@ namespace DeviceNet.Channels.Net
             await SendAsync(new Message((ushort)MessageID.SetAutoShotSaveMode, new byte[] { Convert.ToByte(enabled) })).ConfigureAwait(false);
         }
 
-        public async Task<PingResponseData> Ping(PingData pingData, double timeout_ms = 500)
+        public async Task<PingResponseData> Ping(PingData pingData, double timeout_ms = DeviceNetConstants.DefaultTimeout)
         {
             Message message = messageSerializer.Serialize(pingData);
             NetworkMessage resultMessage = await SendReceiveAsync(message, MessageID.PingResponse, timeout_ms);
             return messageSerializer.Deserialize<PingResponseData>(resultMessage.Message);
         }
 
-        public async Task<bool> IsConnectedPing(double timeout_ms = 5000)
+        public async Task<bool> IsConnectedPing(double timeout_ms = DeviceNetConstants.IsConnectedPingTimeout)
         {
             try
             {

@@ -296,24 +296,24 @@ namespace DeviceNet.Channels.Net
 			return await observable;
 		}
 
-		public Task<NetworkMessage> SendReceiveAsync(Message message, ushort returnMessageID, double timeout_ms = 500)
+		public Task<NetworkMessage> SendReceiveAsync(Message message, ushort returnMessageID, double timeout_ms = DeviceNetConstants.DefaultTimeout)
 		{
 			return SendReceiveAsync(message, returnMessageID, null, timeout_ms);
 		}
 
-		public Task<NetworkMessage> SendReceiveAsync(byte[] data, ushort returnMessageID, double timeout_ms = 500)
+		public Task<NetworkMessage> SendReceiveAsync(byte[] data, ushort returnMessageID, double timeout_ms = DeviceNetConstants.DefaultTimeout)
 		{
 			return SendReceiveAsync(data, returnMessageID, null, timeout_ms);
 		}
 
-		public Task<NetworkMessage> SendReceiveAsync(Message message, ushort returnMessageID, IPEndPoint remoteEndPoint, double timeout_ms = 500)
+		public Task<NetworkMessage> SendReceiveAsync(Message message, ushort returnMessageID, IPEndPoint remoteEndPoint, double timeout_ms = DeviceNetConstants.DefaultTimeout)
 		{
 			message.Serialize(out byte[] data);
 
 			return SendReceiveAsync(data, returnMessageID, remoteEndPoint, timeout_ms);
 		}
 
-		public async Task<NetworkMessage> SendReceiveAsync(byte[] data, ushort returnMessageID, IPEndPoint remoteEndPoint, double timeout_ms = 500)
+		public async Task<NetworkMessage> SendReceiveAsync(byte[] data, ushort returnMessageID, IPEndPoint remoteEndPoint, double timeout_ms = DeviceNetConstants.DefaultTimeout)
 		{
 			remoteEndPoint = remoteEndPoint ?? ConnectionInfo?.RemoteEndPoint;
 

@@ -10,14 +10,14 @@ namespace DeviceNet.Channels.Net.Gch {
         private const int WaitForDeviceToConsumeCalibrationFileDelaySec = 20;
 
         public Task StartCalibration() {
-            return SendAsync(new Message(559, new byte[] {}));
+            return SendAsync(new Message(GchMessageID.StartCalibration, new byte[] {}));
         }
 
         public Task StopCalibration() {
-            return SendAsync(new Message(560, new byte[] {}));
+            return SendAsync(new Message(GchMessageID.StopCalibration, new byte[] {}));
         }
 
-        public async Task<GchVersionData> GetVersionData(double timeout_ms = 500.0) {
+        public async Task<GchVersionData> GetVersionData(double timeout_ms = DeviceNetConstants.DefaultTimeout) {
             var responsePayload =
                 (await SendReceiveAsync(new Message(515, Array.Empty<byte>()),
                     4611, timeout_ms).ConfigureAwait(false)).Message.Payload;
