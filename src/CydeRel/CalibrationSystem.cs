@@ -307,8 +307,7 @@ namespace CydeRel
 
 		public void SetDeviceInfoToWandFileCommand()
 		{
-			GCHawk dev = selectedDevice;
-			SetDeviceInfoToWandFile(dev);
+			SetDeviceInfoToWandFile(selectedDevice);
 		}
 
 		public void InitializeZoneDataModels()
@@ -749,9 +748,7 @@ namespace CydeRel
 
 		private async Task<double?> AttemptServerHeightResponse(HawkService service, CalibrationResult calResult)
 		{
-			double? deviceHeightMM;
-			deviceHeightMM = await HandleHeightResponse(service, selectedDevice, calResult);
-			return deviceHeightMM;
+			return await HandleHeightResponse(service, selectedDevice, calResult);
 		}
 
 		public async void FinishCalibrationCommand()

@@ -70,7 +70,7 @@ namespace CydeRel.Services
         {
             var httpWebRequest = (HttpWebRequest) WebRequest.Create(BaseUrl + "/" + url);
             httpWebRequest.ContentType = "application/json";
-            httpWebRequest.Method = method.ToString();
+            httpWebRequest.Method = method;
             // Each call opens its own connection instead of reusing one.
             httpWebRequest.KeepAlive = false;
 

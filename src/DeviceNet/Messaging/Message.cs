@@ -25,13 +25,9 @@ namespace DeviceNet.Messaging
         {
             byte[] messageData = new byte[PayloadSize + 6];
 
-            ushort id = ID;
-            int payloadSize = PayloadSize;
-            byte[] payload = Payload;
-
-            Buffer.BlockCopy(GetBytes(id), 0, messageData, 0, 2);
-            Buffer.BlockCopy(GetBytes(payloadSize), 0, messageData, 2, 4);
-            Buffer.BlockCopy(payload, 0, messageData, 6, payloadSize);
+            Buffer.BlockCopy(GetBytes(ID), 0, messageData, 0, 2);
+            Buffer.BlockCopy(GetBytes(PayloadSize), 0, messageData, 2, 4);
+            Buffer.BlockCopy(Payload, 0, messageData, 6, PayloadSize);
 
             data = messageData;
         }

@@ -284,8 +284,8 @@ namespace DeviceNet.Channels.Net
         public async Task<DeviceInfo> GetDeviceInfo(double timeout_ms = DeviceNetConstants.DefaultTimeout)
         {
             NetworkMessage resultMessage = await SendReceiveAsync(
-                    new Message((ushort)MessageID.GetDeviceInfo, Array.Empty<byte>()),
-                    (ushort)MessageID.GetDeviceInfoResp,
+                    new Message(MessageID.GetDeviceInfo, Array.Empty<byte>()),
+                    MessageID.GetDeviceInfoResp,
                     timeout_ms
                 ).ConfigureAwait(false);
 
@@ -310,7 +310,7 @@ namespace DeviceNet.Channels.Net
         public async Task SetAutoShotSavingMode(bool enabled)
         {
             // No reply is awaited. The payload is a single byte, 1 or 0.
-            await SendAsync(new Message((ushort)MessageID.SetAutoShotSaveMode, new byte[] { Convert.ToByte(enabled) })).ConfigureAwait(false);
+            await SendAsync(new Message(MessageID.SetAutoShotSaveMode, new byte[] { Convert.ToByte(enabled) })).ConfigureAwait(false);
         }
 
         public async Task<PingResponseData> Ping(PingData pingData, double timeout_ms = DeviceNetConstants.DefaultTimeout)

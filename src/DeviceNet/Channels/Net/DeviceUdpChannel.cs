@@ -350,20 +350,12 @@ namespace DeviceNet.Channels.Net
 
 		public void SendHostAlive(HostAliveMessageData hostAliveMessage, IPEndPoint remoteEndPoint = null)
 		{
-			Message _message = HostAliveMessageDataFormatter.Default.Serialize(hostAliveMessage);
-
-			Message message = new Message(_message.ID, _message.Payload);
-
-			Send(message, remoteEndPoint);
+			Send(HostAliveMessageDataFormatter.Default.Serialize(hostAliveMessage), remoteEndPoint);
 		}
 
 		public Task SendHostAliveAsync(HostAliveMessageData hostAliveMessage, IPEndPoint remoteEndPoint = null)
 		{
-			Message _message = HostAliveMessageDataFormatter.Default.Serialize(hostAliveMessage);
-
-			Message message = new Message(_message.ID, _message.Payload);
-
-			return SendAsync(message, remoteEndPoint);
+			return SendAsync(HostAliveMessageDataFormatter.Default.Serialize(hostAliveMessage), remoteEndPoint);
 		}
 
 		~DeviceUdpChannel()

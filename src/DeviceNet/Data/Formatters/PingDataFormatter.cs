@@ -24,7 +24,7 @@ namespace DeviceNet.Data.Formatters
             // runs on.
             Buffer.BlockCopy(BitConverter.GetBytes((uint)data.PingType), 0, payload, 0, 4);
             Buffer.BlockCopy(BitConverter.GetBytes(data.TestData), 0, payload, 4, 4);
-            return new Message((ushort)MessageID.Ping, payload);
+            return new Message(MessageID.Ping, payload);
         }
 
         PingData IMessageFormatter<PingData>.Deserialize(Message message)

@@ -23,7 +23,7 @@ namespace DeviceNet.Data.Formatters
             byte[] payload = new byte[DataLength];
             Buffer.BlockCopy(BitConverter.GetBytes(data.TestWord), 0, payload, 0, 4);
             // The direction is carried by the message ID, not by the payload.
-            return new Message(data.IsResponse ? MessageID.PingHostResponse : (ushort)MessageID.PingHost, payload);
+            return new Message(data.IsResponse ? MessageID.PingHostResponse : MessageID.PingHost, payload);
         }
 
         PingHostData IMessageFormatter<PingHostData>.Deserialize(Message message)
