@@ -1069,8 +1069,8 @@ namespace CydeRel
 			if (isSampleValid)
 			{
 				UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnNetworkCalibrationPointSampleMessage(isInboundSample, isOutboundSample));
-				WandSampleFile test = CalibrationDataModel.GetWandSampleFile;
-				LogProcessor.Log("CalibrationSystem", $"Sample Sets count = {test.SampleSets.Count}, leftInboard {leftInboardSampleCount}, rightInboard {rightInboardSampleCount}");
+				WandSampleFile wandSampleFile = CalibrationDataModel.GetWandSampleFile;
+				LogProcessor.Log("CalibrationSystem", $"Sample Sets count = {wandSampleFile.SampleSets.Count}, leftInboard {leftInboardSampleCount}, rightInboard {rightInboardSampleCount}");
 			}
 		}
 
@@ -1093,7 +1093,7 @@ namespace CydeRel
 		/// <returns>The most recent previous wand sample file for the specified serial number.</returns>
 		private WandSampleFile LoadPreviousWandSampleFile(string serialNumber)
 		{
-			string previoustFilePath = "";
+			string previousFilePath = "";
 			DateTime latestDateCreated = DateTime.MinValue;
 
 			// Iterate over all the directories in the persistent data folder and search for files matching the supplied serial 
@@ -1111,18 +1111,18 @@ namespace CydeRel
 						if (fileDateCreated > latestDateCreated)
 						{
 							latestDateCreated = fileDateCreated;
-							previoustFilePath = file;
+							previousFilePath = file;
 						}
 					}
 				}
 			}
 
-			if (!string.IsNullOrEmpty(previoustFilePath))
+			if (!string.IsNullOrEmpty(previousFilePath))
 			{
-				using (var stream = new StreamReader(previoustFilePath))
+				using (var stream = new StreamReader(previousFilePath))
 				{
 					WandSampleFile wandSampleFile = WandSampleFile.Open(stream.BaseStream);
-					LogProcessor.Log("CalibrationSystem", $"Loaded previous wand sample file from: {previoustFilePath}");
+					LogProcessor.Log("CalibrationSystem", $"Loaded previous wand sample file from: {previousFilePath}");
 					return wandSampleFile;
 				}
 			}

@@ -46,16 +46,14 @@ namespace CydeRel
                 {
                     var startXPixelPoint   = width * singleSubZoneWidth;
                     var startYPixelPoint   = height * singleSubZoneHeight;
-                    // Despite its name, this holds the pixel top-left corner that is fed to the
-                    // projection.
-                    var startWorldPosition = new ImagePoint(startXPixelPoint, startYPixelPoint);
+                    var startPixelPoint = new ImagePoint(startXPixelPoint, startYPixelPoint);
                     
                     // Ends are inclusive and may be fractional. For example, the first column ends
                     // at 517.4 and the next starts at 518.4.
                     var EndXPixel       = startXPixelPoint + singleSubZoneWidth - 1;
                     var EndYPixel       = startYPixelPoint + singleSubZoneHeight - 1;
                     var BottomRight     = new ImagePoint(EndXPixel, EndYPixel);
-                    var TopLeftWorldPosition = cameraImageToWorldFunc.Invoke(startWorldPosition, WorldHeight);
+                    var TopLeftWorldPosition = cameraImageToWorldFunc.Invoke(startPixelPoint, WorldHeight);
                     var BottomRightWorldPosition = cameraImageToWorldFunc.Invoke( BottomRight, WorldHeight);
                     var TopRightWorldPosition = cameraImageToWorldFunc.Invoke( new ImagePoint(BottomRight.X, startYPixelPoint), WorldHeight);
                     var BottomLeftWorldPosition = cameraImageToWorldFunc.Invoke(new ImagePoint(startXPixelPoint, BottomRight.Y), WorldHeight);

@@ -77,12 +77,12 @@ namespace CydeRel
             public readonly double HeightMillimeter;
             public readonly ImagePoint StartPositionMillimeter;
             public readonly ImagePoint EndPositionMillimeter;
-            public OutboardSubZone(double widthMillimeter,double heightMillimeter,ImagePoint startPositionMillimeter, ImagePoint endPositioMillimeter)
+            public OutboardSubZone(double widthMillimeter,double heightMillimeter,ImagePoint startPositionMillimeter, ImagePoint endPositionMillimeter)
             {
                 WidthMillimeter         = widthMillimeter;
                 HeightMillimeter        = heightMillimeter;
                 StartPositionMillimeter = startPositionMillimeter;
-                EndPositionMillimeter   = endPositioMillimeter;
+                EndPositionMillimeter   = endPositionMillimeter;
             }
         }
     }

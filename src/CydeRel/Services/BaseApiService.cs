@@ -87,9 +87,9 @@ namespace CydeRel.Services
                 {
                     var json = JsonConvert.SerializeObject(data);
 
-                    using (var streamReader = new StreamWriter(httpWebRequest.GetRequestStream()))
+                    using (var streamWriter = new StreamWriter(httpWebRequest.GetRequestStream()))
                     {
-                        streamReader.Write(json);
+                        streamWriter.Write(json);
                     }
                 }
                 else

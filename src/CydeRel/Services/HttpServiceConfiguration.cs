@@ -63,7 +63,7 @@ namespace CydeRel.Services
                     // the default.
                     if (item != null)
                     {
-                        DetermineSeverEndpoint(item.ServerEndpoint);
+                        DetermineServerEndpoint(item.ServerEndpoint);
                         LogProcessor.Log("HttpServiceConfiguration", "Config file read: server endpoint = " + ServiceBaseUrl + " => " + configFilePath, false);
                     }
                 }
@@ -85,7 +85,7 @@ namespace CydeRel.Services
         /// Matching ignores case and surrounding spaces, so " Prod " selects production. A null,
         /// empty or unknown value keeps the default staging URL.
         /// </summary>
-        private void DetermineSeverEndpoint(string val)
+        private void DetermineServerEndpoint(string val)
         {
             ServiceBaseUrl = defaultServiceUrl;
             if (!string.IsNullOrEmpty(val))
