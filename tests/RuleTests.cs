@@ -1,4 +1,4 @@
-// The rules the jobs rest on: framing, formatters, versions, sample layouts, zone models and
+// The rules the app rests on: framing, formatters, versions, sample layouts, zone models and
 // colours, routing, service settings and errors.
 using System;
 using System.Collections.Generic;

@@ -1,4 +1,4 @@
-// Jobs 12 to 17: sample files, navigation, views, numpad, widgets, logs and settings.
+// Sample files, navigation, views, numpad, widgets, logs and settings.
 using System;
 using System.IO;
 using System.Linq;
@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-public class ScreenJobTests
+public class ScreenTests
 {
 	[Fact]
 	public void SavedSamplesAreNamedByDateAndSerialAndReplayedOnConnect()

@@ -1,10 +1,11 @@
-// One test a job of JOBS.md, run through the example's scene on the player with the stand-ins.
+// The wizard from the app's start to the finished calibration, run through the example's scene
+// on the player with the stand-ins.
 using System.IO;
 using System.Linq;
 using UnityEngine;
 using Xunit;
 
-public class JobTests
+public class StartTests
 {
 	static string DataPath => Application.persistentDataPath;
 
@@ -73,7 +74,7 @@ public class JobTests
 	}
 }
 
-public class WizardJobTests
+public class WizardTests
 {
 	[Fact]
 	public void SelectAndConnectChoosesTheDeviceAndMovesOnOnlyWithOne()
