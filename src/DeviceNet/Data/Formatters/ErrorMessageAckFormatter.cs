@@ -19,7 +19,7 @@ namespace DeviceNet.Data.Formatters {
                 DeviceNet.Messaging.Message DeviceNet.Messaging.IMessageFormatter<ErrorMessageAckData>.Serialize(ErrorMessageAckData data) {
                         // The size matches DataLength. Keep the two the same if the layout
                         // changes.
-                        byte[] buffer = new byte[4];
+                        byte[] buffer = new byte[DataLength];
                         // Serialize the message to the buffer array
                         Buffer.BlockCopy(BitConverter.GetBytes(data.TransactionID), 0, buffer, 0, 4);
                         return new DeviceNet.Messaging.Message(MessageID.ErrorAck, buffer);

@@ -19,7 +19,7 @@ namespace DeviceNet.Data.Formatters {
                 private const int DataLength = 9;
 
                 DeviceNet.Messaging.Message DeviceNet.Messaging.IMessageFormatter<ErrorMessageData>.Serialize(ErrorMessageData data) {
-                        byte[] buffer = new byte[9];
+                        byte[] buffer = new byte[DataLength];
                         // Serialize the message to the buffer array
                         Buffer.BlockCopy(BitConverter.GetBytes(data.TransactionID), 0, buffer, 0, 4);
                         Buffer.BlockCopy(BitConverter.GetBytes(data.ErrorCode), 0, buffer, 4, 4);
