@@ -421,7 +421,7 @@ public class CalibrationController : MonoBehaviour
         }
     }
 
-    public void RequestUpdateToCurrentPlayerIndex(CalibrationPanel desiredPanel)
+    public void RequestUpdateToCurrentPanelIndex(CalibrationPanel desiredPanel)
     {
         previousCurrentPanelIndex = currentPanelIndex;
         currentPanelIndex = desiredPanel;
@@ -439,7 +439,7 @@ public class CalibrationController : MonoBehaviour
 
     /// <summary>
     /// Panel routing after the index has moved. The enum order is the wizard order, so both
-    /// HandleNext (index + 1) and RequestUpdateToCurrentPlayerIndex land here, and the redirects
+    /// HandleNext (index + 1) and RequestUpdateToCurrentPanelIndex land here, and the redirects
     /// below rewrite the target before any screen is shown.
     /// </summary>
     private void HandleCurrentPanelIndex()

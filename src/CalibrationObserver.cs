@@ -124,7 +124,7 @@ public class CalibrationObserver : MonoBehaviour
         calibrationController.HandleButtonNextButtonDisplay();
         // Both areas complete jumps straight to the impact screen rather than stepping with
         // HandleNext.
-        calibrationController.RequestUpdateToCurrentPlayerIndex(CalibrationController.CalibrationPanel.ImpactScreen);
+        calibrationController.RequestUpdateToCurrentPanelIndex(CalibrationController.CalibrationPanel.ImpactScreen);
     }
 
     private void OnHandleHittingAreaSubzoneCompleted() => calibrationFacade.HandleHittingAreaSubzoneCompleted();

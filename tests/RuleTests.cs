@@ -228,7 +228,7 @@ public class SceneRuleTests
 		using (new App())
 		{
 			var controller = App.Get<CalibrationController>("CalibrationController");
-			controller.RequestUpdateToCurrentPlayerIndex(CalibrationController.CalibrationPanel.ChooseMeasurements);
+			controller.RequestUpdateToCurrentPanelIndex(CalibrationController.CalibrationPanel.ChooseMeasurements);
 			App.WaitFor("SetCenterLine");
 			controller.InitiateNext(0.3f);
 			controller.HandlePrevious();
@@ -239,7 +239,7 @@ public class SceneRuleTests
 			App.WaitFor("ImpactScreen");
 			controller.ForkOnImpactScreenSelection(false);
 			App.WaitFor("SetCenterLine");
-			controller.RequestUpdateToCurrentPlayerIndex(CalibrationController.CalibrationPanel.MainMenu);
+			controller.RequestUpdateToCurrentPanelIndex(CalibrationController.CalibrationPanel.MainMenu);
 			controller.HandlePrevious();
 			App.WaitFor("MainMenu");
 		}
