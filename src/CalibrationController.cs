@@ -738,7 +738,7 @@ public class CalibrationController : MonoBehaviour
             }
         }
 
-        LogProcessor.Log(nameof(CalibrationController), $"Preparing Panel... {activePanel} => {activePanel.ToString()}");
+        LogProcessor.Log(nameof(CalibrationController), $"Preparing Panel... {activePanel} => {activePanel}");
         HandleButtonNextButtonDisplay();
     }
 

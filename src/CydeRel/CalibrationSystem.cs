@@ -1158,7 +1158,7 @@ namespace CydeRel
 				return true;
 			UnityMainThreadDispatcher.Instance().Enqueue(() => CalibrationMediator.TriggerOnMessage(MessageType.FailedToConnectDevice));
 			// good measure, shake up the state; a reset that cannot reach the device fails quietly
-			try { var resetted = device.Tcp.ResetDevice().Result; } catch (AggregateException) { }
+			try { device.Tcp.ResetDevice().Wait(); } catch (AggregateException) { }
 			deviceManager.Refresh();
 			return false;
 		}
