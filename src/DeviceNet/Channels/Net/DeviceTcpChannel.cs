@@ -117,10 +117,6 @@ namespace DeviceNet.Channels.Net
 
                         if (Client.Connected)
                             return;
-
-                        Disconnect();
-                        connectionInfo = value;
-                        return;
                     }
 
                     // Disconnect also clears connectionInfo, so the assignment must come after it.

@@ -17,8 +17,6 @@ namespace DeviceNet.Data.Formatters {
                 private const int DataLength = 4;
 
                 DeviceNet.Messaging.Message DeviceNet.Messaging.IMessageFormatter<ErrorMessageAckData>.Serialize(ErrorMessageAckData data) {
-                        // The size matches DataLength. Keep the two the same if the layout
-                        // changes.
                         byte[] buffer = new byte[DataLength];
                         // Serialize the message to the buffer array
                         Buffer.BlockCopy(BitConverter.GetBytes(data.TransactionID), 0, buffer, 0, 4);
